@@ -1,5 +1,5 @@
 using Solvodex;
-using Service.Solvodex;
+using Zalrovo.LibZalrovo;
 using System;
 using System.Diagnostics;
 
@@ -65,7 +65,7 @@ namespace Service
 
             if (dat[2] == 0xF4)
             {
-                ProgramRun.StartNum(10);
+                ProgramRun.StartNum(10, "提示!");
             }
         }
 

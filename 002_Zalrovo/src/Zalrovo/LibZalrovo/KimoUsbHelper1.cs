@@ -71,9 +71,11 @@ namespace Zalrovo.LibZalrovo
 
 		public static void DisplayRev(this byte[] dat)
 		{
+			Log.DebugLine("[USB接收] " + dat.Display().TrimEnd());
 		}
 		public static void DisplaySend(this byte[] dat)
 		{
+			Log.DebugLine("[USB发送] " + dat.Display().TrimEnd());
 		}
 	}
 	#endregion

@@ -29,24 +29,27 @@ namespace Zalrovo.LibZalrovo
 		/// <param name="entryType">日志类型（Information/Warning/Error）</param>
 		public static void Write(string message, EventLogEntryType entryType = EventLogEntryType.Information)
 		{
+			WriteEntry(message, entryType);
 		}
 
 		public static void W(string message)
 		{
+			WriteEntry(message, EventLogEntryType.Information);
 		}	
 		public static void W(string message, bool sta)
 		{
-
+			WriteEntry($"{message} [{sta}]", EventLogEntryType.Information);
 		}
 		public static void W(string message, byte[] dat)
 		{
-
+			WriteEntry(message + Environment.NewLine + global::LibZalrovo.Ksb.StrComm(dat), EventLogEntryType.Information);
 		}
 		/// <summary>
 		/// 写入警告日志
 		/// </summary>
 		public static void WriteWarning(string message)
 		{
+			WriteEntry(message, EventLogEntryType.Warning);
 		}
 
 		/// <summary>
@@ -54,6 +57,7 @@ namespace Zalrovo.LibZalrovo
 		/// </summary>
 		public static void WriteError(string message)
 		{
+			WriteEntry(message, EventLogEntryType.Error);
 		}
 
 		/// <summary>
@@ -61,6 +65,7 @@ namespace Zalrovo.LibZalrovo
 		/// </summary>
 		public static void WriteError(string message, Exception ex)
 		{
+			WriteEntry($"{message}: {ex}", EventLogEntryType.Error);
 		}
 
 		/// <summary>
@@ -157,9 +162,11 @@ namespace Zalrovo.LibZalrovo
 		/// </summary>
 		public static void DebugLine(string message)
 		{
+			Trace.WriteLine(message);
 		}
 		public static void DebugLine(string message, byte[] dat)
 		{
+			Trace.WriteLine(message + Environment.NewLine + global::LibZalrovo.Ksb.StrComm(dat));
 		}
 	}
 }
