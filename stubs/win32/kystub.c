@@ -262,10 +262,10 @@ BOOL WTSEnumerateSessionsW(HANDLE server, DWORD reserved, DWORD version, WTS_SES
 
 BOOL WTSQuerySessionInformationW(HANDLE server, DWORD session, int infoClass, WCHAR **buffer, DWORD *bytes)
 {
-    char text[256] = "";
+    char text[256] = "", user[256];
     if (session == 1 && infoClass == 5) /* WTSUserName */
         console_user(text, sizeof text);
-    else if (session == 1 && infoClass == 7 && console_user(text, sizeof text)) /* WTSDomainName */
+    else if (session == 1 && infoClass == 7 && console_user(user, sizeof user)) /* WTSDomainName */
         read_state("domain", text, sizeof text);
     else if (infoClass != 5 && infoClass != 7) {
         errno = 87;

@@ -1,0 +1,174 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.ServiceProcess;
+using Xunit;
+using Zalrovo.LibZalrovo;
+
+namespace KyTests
+{
+    /// <summary>KyMonitor's timed shutdown: frames through MaService as Service joins it, TimerNode and Kyf.</summary>
+    public class TimerFrameTests
+    {
+        static string SavePath => Path.Combine(Paths.Bin, "Save", "kytime.dat");
+        static int Now => (int)DateTime.Now.TimeOfDay.TotalSeconds;
+
+        static (byte comm, int value) Route(params byte[] frame)
+        {
+            var ma = new Zalrovo.MaService();
+            (byte, int) got = (0, int.MinValue);
+            ma.OnShutdown += (c, v) => got = (c, v);
+            ma.RevUSB(frame);
+            return got;
+        }
+
+        static byte[] Frame(byte state, byte type, params int[] para)
+        {
+            byte[] f = new byte[para.Length == 2 ? 15 : para[0] < 65536 ? 9 : 11];
+            f[0] = (byte)f.Length; f[1] = 0xEA; f[3] = state; f[4] = 4; f[5] = 5; f[6] = type;
+            if (f.Length == 9) { f[7] = (byte)(para[0] >> 8); f[8] = (byte)para[0]; }
+            else for (int i = 0; i < para.Length; i++) for (int b = 0; b < 4; b++) f[7 + 4 * i + b] = (byte)(para[i] >> (24 - 8 * b));
+            return f;
+        }
+
+        [Fact]
+        public void CountdownFrameIsSavedAndReachesShutdownWithItsSeconds()
+        {
+            var got = Route(Frame(0xF0, 0x22, 600));
+            Assert.Equal(0xF0, got.comm);
+            Assert.InRange(got.value, 599, 600);
+            Assert.True(File.Exists(SavePath));
+            // The status frame the service sends back carries the type at 6 and the seconds at 7..10.
+            TimerNode.SetSta(0xF0);
+            Assert.Equal(new byte[] { 11, 0xEA, 0, 0xF0, 4, 5, 0x22, 0, 0, 0x02, 0x58 }, TimerNode.RetSta(600));
+        }
+
+        [Fact]
+        public void TimeOfDayFrameGivesSecondsUntilThatTime()
+        {
+            int now = Now;
+            Assert.InRange(Route(Frame(0xF0, 0x32, 70000)).value, 70000 - now - 1, 70000 - now);
+        }
+
+        [Fact]
+        public void UsageWindowRunsToItsEndInsideAndThirtyOutside()
+        {
+            int now = Now;
+            Assert.InRange(Route(Frame(0xF0, 0x42, now - 100, now + 1000)).value, 999, 1000);
+            Assert.InRange(Route(Frame(0xF0, 0x42, now - 100, now + 10)).value, 30, 30);
+            Assert.Equal(30, Route(Frame(0xF0, 0x42, now + 500, now + 1000)).value);
+        }
+
+        [Fact]
+        public void StopFrameDeletesTheSaveAndReachesShutdown()
+        {
+            Route(Frame(0xF0, 0x22, 600));
+            var got = Route(Frame(0xF8, 0x22, 600));
+            Assert.Equal((0xF8, 0), got);
+            Assert.False(File.Exists(SavePath));
+            Assert.False(Kyf.Read());
+            Assert.Equal((0xF1, 0), Route(Frame(0xF1, 0x22, 600)));
+        }
+
+        [Fact]
+        public void ReadAfterSaveRearmsTheCountdown()
+        {
+            Route(Frame(0xF0, 0x22, 600));
+            TimerNode.Init();
+            Assert.True(Kyf.Read());
+            var ma = new Zalrovo.MaService();
+            int value = 0;
+            ma.OnShutdown += (c, v) => value = v;
+            ma.ProcessTimeData();
+            Assert.InRange(value, 598, 600);
+        }
+
+        [Fact]
+        public void FrameOfUnknownLengthIsNotArmed()
+        {
+            Assert.False(TimerNode.Set(new byte[] { 10, 0xEA, 0, 0xF0, 4, 5, 0x22, 0, 0, 1 }));
+            Assert.Equal(int.MinValue, Route(new byte[] { 10, 0xEA, 0, 0xF0, 4, 5, 0x22, 0, 0, 1 }).value);
+        }
+    }
+
+    /// <summary>The shutdown countdown behind the timer frames.</summary>
+    public class ShutdownTests
+    {
+        [Fact]
+        public void PauseResumeStopAndTheSixtyAndTenSecondMarks()
+        {
+            using (var s = new Shutdown())
+            {
+                var seen = new System.Collections.Concurrent.ConcurrentQueue<int>();
+                s.TimerChanged += seen.Enqueue;
+                s.Start(61);
+                Assert.True(StandIn.WaitFor(() => seen.Contains(60), 3000));
+                s.PlayPause();
+                s.PlayPause();
+                s.Stop();
+                Assert.Equal(new[] { 60, -60, 60, 0 }, seen.ToArray());
+
+                s.Start(11);
+                Assert.True(StandIn.WaitFor(() => seen.Contains(10), 3000));
+                s.Stop();
+                s.PlayPause();
+                Assert.Equal(new[] { 60, -60, 60, 0, 10, 0 }, seen.ToArray());
+            }
+        }
+
+        [Fact]
+        public void AtZeroItAsksWindowsToShutDown()
+        {
+            using (var s = new Shutdown())
+            {
+                string error = null;
+                s.ErrorOccurred += e => error = e;
+                s.Start(1);
+                Assert.True(StandIn.WaitFor(() => StandIn.Log().Contains("InitiateSystemShutdownEx: shutdown requested"), 4000));
+                Assert.Null(error);
+            }
+        }
+    }
+
+    /// <summary>The other MaService (Service namespace): service frames vs frames for the GUI.</summary>
+    public class GuiMaServiceTests
+    {
+        [Fact]
+        public void ServiceFramesStayAndOthersPassThrough()
+        {
+            var ma = new Service.MaService();
+            byte[] toGui = null, toUsb = null;
+            (byte, int) shutdown = (0, -1);
+            ma.OnSendGUI += d => toGui = d;
+            ma.OnSendUSB += d => toUsb = d;
+            ma.OnShutdown += (c, v) => shutdown = (c, v);
+
+            // The service frame carries one byte more than the timer frame it wraps.
+            ma.RevUSB(new byte[] { 11, 0xF0, 0xEA, 0, 0xF0, 4, 5, 0x22, 0x02, 0x58, 0 });
+            Assert.Equal(0xF0, shutdown.Item1);
+            Assert.InRange(shutdown.Item2, 599, 600);
+            ma.RevUSB(new byte[] { 3, 0xF0, 0xF2 });
+            Assert.Equal(new byte[] { 3, 0xF0, 0xF2, 0 }, toUsb);
+            Assert.Null(toGui);
+
+            byte[] other = { 3, 0xF6, 0xFC };
+            ma.RevUSB(other);
+            Assert.Same(other, toGui);
+            ma.RevGUI(other);
+            Assert.Same(other, toUsb);
+        }
+
+        [Fact]
+        public void GuiCountdownRequestStartsStrMessageInTheUserSession()
+        {
+            StandIn.Console("alice");
+            new Service.MaService().RevGUI(new byte[] { 3, 0xF0, 0xF4 });
+            Assert.Contains("cmdline=" + Path.Combine(Paths.Bin, "StrMessage.exe") + " 10 提示!", StandIn.Log());
+            StandIn.Console(null);
+            int before = StandIn.Log().Length;
+            ProgramRun.StartMessage("x");
+            Assert.Equal(before, StandIn.Log().Length);
+        }
+    }
+}
