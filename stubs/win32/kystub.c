@@ -823,3 +823,109 @@ BOOL CancelIoEx(HANDLE h, void *overlapped)
     shutdown(e->fd, SHUT_RDWR);
     return 1;
 }
+
+/* ---- user32: the foreground window from X11, SendMessage, mouse parameters ---- */
+
+#include <X11/Xatom.h>
+#include <X11/Xlib.h>
+#include <X11/extensions/XRes.h>
+
+static Display *display;
+
+static int ignore_x_error(Display *d, XErrorEvent *e)
+{
+    return 0;
+}
+
+/* The X window that has the input focus. */
+HANDLE GetForegroundWindow(void)
+{
+    pthread_mutex_lock(&lock);
+    if (!display)
+        display = XOpenDisplay(NULL);
+    Window focus = 0;
+    int revert;
+    if (display)
+        XGetInputFocus(display, &focus, &revert);
+    pthread_mutex_unlock(&lock);
+    return focus > PointerRoot && focus != DefaultRootWindow(display) ? (HANDLE)(uintptr_t)focus : NULL;
+}
+
+/* The pid of the X client that owns the window (X-Resource extension), else _NET_WM_PID of the
+ * window or its nearest ancestor that has one. */
+DWORD GetWindowThreadProcessId(HANDLE hwnd, DWORD *pid)
+{
+    DWORD found = 0;
+    pthread_mutex_lock(&lock);
+    if (display && hwnd) {
+        XErrorHandler old = XSetErrorHandler(ignore_x_error);
+        Atom wm_pid = XInternAtom(display, "_NET_WM_PID", False);
+        Window w = (Window)(uintptr_t)hwnd, root, parent, *children;
+        unsigned int n;
+        XResClientIdSpec spec = {.client = w, .mask = XRES_CLIENT_ID_PID_MASK};
+        XResClientIdValue *ids = NULL;
+        long count_ids = 0;
+        if (XResQueryClientIds(display, 1, &spec, &count_ids, &ids) == Success) {
+            for (long i = 0; i < count_ids && !found; i++) {
+                pid_t owner = XResGetClientPid(&ids[i]);
+                found = owner > 0 ? (DWORD)owner : 0;
+            }
+            XResClientIdsDestroy(count_ids, ids);
+        }
+        while (w && !found) {
+            Atom type;
+            int format;
+            unsigned long count, after;
+            unsigned char *data = NULL;
+            if (XGetWindowProperty(display, w, wm_pid, 0, 1, False, XA_CARDINAL, &type, &format, &count, &after, &data) == Success &&
+                data && count == 1) {
+                found = (DWORD) * (unsigned long *)data;
+            }
+            if (data)
+                XFree(data);
+            if (found || !XQueryTree(display, w, &root, &parent, &children, &n))
+                break;
+            if (children)
+                XFree(children);
+            w = parent == root ? 0 : parent;
+        }
+        XSync(display, False);
+        XSetErrorHandler(old);
+    }
+    pthread_mutex_unlock(&lock);
+    if (pid)
+        *pid = found;
+    return found;
+}
+
+/* Window messages (KyRichTextBox's WM_SETREDRAW) have no receiver here. */
+intptr_t SendMessage(HANDLE hwnd, int msg, intptr_t wParam, intptr_t lParam)
+{
+    return 0;
+}
+
+/* SPI_GETMOUSE / SPI_SETMOUSE: the three mouse values, kept in the state folder (Windows' defaults
+ * 6 10 1 until set). */
+BOOL SystemParametersInfo(int action, int param, int *values, int winIni)
+{
+    char p[512], text[64];
+    state_path(p, sizeof p, "mouse");
+    if (action == 3) {
+        if (!read_state("mouse", text, sizeof text) || sscanf(text, "%d %d %d", &values[0], &values[1], &values[2]) != 3) {
+            values[0] = 6;
+            values[1] = 10;
+            values[2] = 1;
+        }
+        return 1;
+    }
+    if (action == 4) {
+        FILE *f = fopen(p, "w");
+        if (!f)
+            return 0;
+        fprintf(f, "%d %d %d\n", values[0], values[1], values[2]);
+        fclose(f);
+        return 1;
+    }
+    errno = 87;
+    return 0;
+}

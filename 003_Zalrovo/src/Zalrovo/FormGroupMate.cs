@@ -110,9 +110,9 @@ namespace Zalrovo
 
 		private void CmbSelect_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			// Item 0 is the "click to select" prompt, so group names start at index 1 and map to
+			// Item 0 is the "click to select" prompt (and -1 no item), so group names start at index 1 and map to
 			// GetGroupName(SelectedIndex - 1).
-			if (CmbSelect.SelectedIndex == 0) { return; }
+			if (CmbSelect.SelectedIndex <= 0) { return; }
 			string imate = mate.GetGroupName(CmbSelect.SelectedIndex - 1) ?? "";
 			// Add returns -1 when nothing was added; the display and tips are then left as they
 			// were.

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 using Zalrovo.Workdata;
 using Zalrovo.LibSys;
-using static Zalrovo.Workdata.KD;
 using LibZalrovo;
 using System.Net.Mime;
 using System.Runtime;

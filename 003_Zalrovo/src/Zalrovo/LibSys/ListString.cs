@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using static Zalrovo.Workdata.KD;
 
 namespace Zalrovo.LibSys;
 
