@@ -21,9 +21,11 @@ namespace KyTests
             if (admin) File.WriteAllText(adminFile, ""); else File.Delete(adminFile);
         }
 
-        public static string Python(string script, string args = "")
+        public static string Python(string script, string args = "") => Run("python3", $"\"{Path.Combine(Stubs, script)}\" {args}");
+
+        public static string Run(string program, string args)
         {
-            using (var p = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Stubs, script)}\" {args}")
+            using (var p = Process.Start(new ProcessStartInfo(program, args)
             { UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 string output = p.StandardOutput.ReadToEnd();
