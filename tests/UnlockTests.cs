@@ -108,3 +108,28 @@ namespace KyTests
         }
     }
 }
+
+namespace KyTests
+{
+    /// <summary>Logon reload rests on SessionMonitor: one event per console logon, with the admin flag from the token.</summary>
+    public class SessionMonitorTests
+    {
+        [Fact]
+        public void EachConsoleLogonIsReportedOnceWithWhetherTheUserIsAnAdministrator()
+        {
+            var seen = new System.Collections.Concurrent.ConcurrentQueue<(string, bool)>();
+            StandIn.Console("frank");
+            var monitor = new Zalrovo.LibZalrovo.SessionMonitor();
+            monitor.OnUserLoggedIn += (user, admin) => seen.Enqueue((user, admin));
+            monitor.StartMonitoring();
+            Assert.True(StandIn.WaitFor(() => seen.Count == 1));
+            StandIn.Console(null);
+            System.Threading.Thread.Sleep(2500);
+            StandIn.Console("grace", admin: true);
+            Assert.True(StandIn.WaitFor(() => seen.Count == 2));
+            System.Threading.Thread.Sleep(2500);
+            StandIn.Console(null);
+            Assert.Equal(new[] { ("frank", false), ("grace", true) }, seen.ToArray());
+        }
+    }
+}

@@ -16,12 +16,6 @@ namespace Zalrovo.LibZalrovo
         [DllImport("kernel32.dll")]
         static extern uint WTSGetActiveConsoleSessionId();
 
-        [DllImport("wtsapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        static extern bool WTSQuerySessionInformationW(IntPtr hServer, uint sessionId, int infoClass, out IntPtr ppBuffer, out uint pBytesReturned);
-
-        [DllImport("wtsapi32.dll")]
-        static extern void WTSFreeMemory(IntPtr pMemory);
-
         [DllImport("wtsapi32.dll", SetLastError = true)]
         static extern bool WTSQueryUserToken(uint sessionId, out IntPtr hToken);
 
@@ -39,7 +33,6 @@ namespace Zalrovo.LibZalrovo
 
         #endregion
 
-        private const int WTS_USERNAME = 5;
         private const int TokenGroups = 2;
         private const string AdministratorsSid = "S-1-5-32-544";
         private const int PollIntervalMs = 2000;
@@ -68,7 +61,7 @@ namespace Zalrovo.LibZalrovo
                 try
                 {
                     uint sid = WTSGetActiveConsoleSessionId();
-                    string user = (sid == 0xFFFFFFFF || sid == 0) ? null : QueryUserName(sid);
+                    string user = (sid == 0xFFFFFFFF || sid == 0) ? null : Workdata.UsbKeyUnlock.WtsQueryUserName(sid);
                     string logon = string.IsNullOrEmpty(user) ? null : sid + "\\" + user;
                     if (logon != null && logon != lastLogon)
                     {
@@ -82,22 +75,6 @@ namespace Zalrovo.LibZalrovo
                     Log.WriteError("[SessionMonitor] 会话监控异常", ex);
                 }
                 Thread.Sleep(PollIntervalMs);
-            }
-        }
-
-        private static string QueryUserName(uint sessionId)
-        {
-            IntPtr buffer;
-            uint bytes;
-            if (!WTSQuerySessionInformationW(IntPtr.Zero, sessionId, WTS_USERNAME, out buffer, out bytes))
-                return null;
-            try
-            {
-                return Marshal.PtrToStringUni(buffer);
-            }
-            finally
-            {
-                WTSFreeMemory(buffer);
             }
         }
 

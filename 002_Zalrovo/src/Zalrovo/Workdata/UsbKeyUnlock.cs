@@ -151,7 +151,7 @@ namespace Zalrovo.Workdata
         }
 
         //查询某WTS会话的用户名,失败返回空
-        private static string WtsQueryUserName(uint sessionId)
+        internal static string WtsQueryUserName(uint sessionId)
         {
             IntPtr ppBuffer;
             uint bytes;
