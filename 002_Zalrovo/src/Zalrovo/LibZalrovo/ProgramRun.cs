@@ -529,7 +529,7 @@ namespace Zalrovo.LibZalrovo
         /// <param name="privilegeName">权限名称</param>
         /// <param name="enable">指明是添加还是移除权限；true为添加，false为移除</param>
         /// <returns></returns>
-        private static bool AdjustTokenPrivilege(IntPtr hToken, string privilegeName, bool enable)
+        internal static bool AdjustTokenPrivilege(IntPtr hToken, string privilegeName, bool enable)
         {
             // 查找权限的LUID
             LUID luid;

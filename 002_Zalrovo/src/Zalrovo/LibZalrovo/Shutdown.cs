@@ -19,29 +19,14 @@ namespace Zalrovo.LibZalrovo
         [DllImport("advapi32.dll", SetLastError = true)]
         static extern bool OpenProcessToken(IntPtr processHandle, uint desiredAccess, out IntPtr tokenHandle);
 
-        [DllImport("advapi32.dll", SetLastError = true)]
-        static extern bool LookupPrivilegeValue(string lpSystemName, string lpName, out long lpLuid);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        static extern bool AdjustTokenPrivileges(IntPtr hToken, bool disableAllPrivileges, ref TOKEN_PRIVILEGES newState, uint bufferLength, IntPtr previousState, IntPtr returnLength);
-
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "InitiateSystemShutdownExW")]
         static extern bool InitiateSystemShutdownEx(string machineName, string message, uint timeout, bool forceAppsClosed, bool rebootAfterShutdown, uint reason);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern bool CloseHandle(IntPtr hObject);
 
-        [StructLayout(LayoutKind.Sequential, Pack = 4)]
-        private struct TOKEN_PRIVILEGES
-        {
-            public uint PrivilegeCount;
-            public long Luid;
-            public uint Attributes;
-        }
-
         private const uint TOKEN_ADJUST_PRIVILEGES = 0x0020;
         private const uint TOKEN_QUERY = 0x0008;
-        private const uint SE_PRIVILEGE_ENABLED = 0x00000002;
         // SHTDN_REASON_MAJOR_OTHER | SHTDN_REASON_MINOR_OTHER | SHTDN_REASON_FLAG_PLANNED
         private const uint ShutdownReason = 0x80000000;
 
@@ -145,9 +130,7 @@ namespace Zalrovo.LibZalrovo
             }
             try
             {
-                TOKEN_PRIVILEGES tp = new TOKEN_PRIVILEGES { PrivilegeCount = 1, Attributes = SE_PRIVILEGE_ENABLED };
-                if (!LookupPrivilegeValue(null, "SeShutdownPrivilege", out tp.Luid)
-                    || !AdjustTokenPrivileges(token, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero))
+                if (!ProgramRun.AdjustTokenPrivilege(token, "SeShutdownPrivilege", enable: true))
                 {
                     ErrorOccurred?.Invoke($"关机权限获取失败，错误码: {Marshal.GetLastWin32Error()}");
                     return;
