@@ -43,8 +43,11 @@ typedef void *HANDLE;
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_NO_TOKEN 1008
 #define ERROR_DEVICE_NOT_CONNECTED 1167
+#define ERROR_OPERATION_ABORTED 995
+#define ERROR_NOT_SUPPORTED 50
 #define INVALID_HANDLE ((HANDLE)(intptr_t)-1)
 #define REPORT_LEN 65
+#define RING_LEN 32 /* input reports a HID handle buffers, as Windows' default */
 
 /* ---- helpers ---- */
 
@@ -162,6 +165,13 @@ struct handle {
     enum kind kind;
     int fd;            /* HID: socket */
     int iface;         /* HID: interface number */
+    pthread_t pump;    /* HID: moves the key's input reports from the socket into ring */
+    unsigned char ring[RING_LEN][REPORT_LEN];
+    int head, count;   /* HID: oldest report in ring, reports in ring */
+    int busy;          /* HID: a ReadFile or WriteFile is under way */
+    int users;         /* HID: calls inside ReadFile or WriteFile */
+    int cancels;       /* HID: CancelIoEx calls so far */
+    int gone, closing; /* HID: the key was pulled / CloseHandle was called */
     int admin;         /* TOKEN: user is an administrator */
     size_t size;       /* MAPPING: size */
     char name[512];    /* MAPPING / EVENT: backing file */
@@ -171,6 +181,7 @@ struct handle {
 #define HANDLE_BASE 0x4000
 static struct handle handles[MAX_HANDLES];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_cond_t hid_changed = PTHREAD_COND_INITIALIZER; /* with lock: HID handle state */
 
 static HANDLE new_handle(enum kind kind, struct handle **out)
 {
@@ -206,6 +217,19 @@ BOOL CloseHandle(HANDLE h)
         return 0;
     }
     struct handle *e = &handles[v / 4];
+    if (e->kind == H_HID) {
+        /* pending I/O on the handle is cancelled and waited for, as Windows does at cleanup */
+        pthread_mutex_lock(&lock);
+        e->closing = 1;
+        pthread_cond_broadcast(&hid_changed);
+        pthread_mutex_unlock(&lock);
+        shutdown(e->fd, SHUT_RDWR);
+        pthread_join(e->pump, NULL);
+        pthread_mutex_lock(&lock);
+        while (e->users)
+            pthread_cond_wait(&hid_changed, &lock);
+        pthread_mutex_unlock(&lock);
+    }
     if (e->fd >= 0)
         close(e->fd);
     e->kind = H_FREE;
@@ -621,7 +645,10 @@ BOOL SetEvent(HANDLE h)
 /* ---- the USB key (setupapi, hid, kernel32 file calls) ---- */
 /* Two HID interfaces of VID 0x5131 / PID 0x2007; present while the key's socket exists. A handle
  * opened on an interface is a connection to the socket that first sends the interface number;
- * reports go both ways as fixed 65-byte blocks (report id + 64 bytes). */
+ * reports go both ways as fixed 65-byte blocks (report id + 64 bytes). As on Windows, every open
+ * handle gets each input report in its own ring of RING_LEN (the oldest dropped when it is full),
+ * and the handles are synchronous: one ReadFile or WriteFile at a time on a handle, so a WriteFile
+ * waits while a ReadFile on the same handle is pending. Overlapped I/O is not stood in for. */
 
 static const char *hid_path_prefix = "\\\\?\\hid#vid_5131&pid_2007&mi_0";
 
@@ -689,6 +716,50 @@ BOOL SetupDiDestroyDeviceInfoList(HANDLE set)
     return 1;
 }
 
+static void *hid_pump(void *arg)
+{
+    struct handle *e = arg;
+    unsigned char report[REPORT_LEN];
+    while (recv(e->fd, report, REPORT_LEN, MSG_WAITALL) == REPORT_LEN) {
+        pthread_mutex_lock(&lock);
+        if (e->count == RING_LEN) {
+            e->head = (e->head + 1) % RING_LEN;
+            e->count--;
+        }
+        memcpy(e->ring[(e->head + e->count++) % RING_LEN], report, REPORT_LEN);
+        pthread_cond_broadcast(&hid_changed);
+        pthread_mutex_unlock(&lock);
+    }
+    pthread_mutex_lock(&lock);
+    e->gone = 1;
+    pthread_cond_broadcast(&hid_changed);
+    pthread_mutex_unlock(&lock);
+    return NULL;
+}
+
+/* With lock held: waits for the handle's turn (synchronous I/O is serialized). 0: handle closed. */
+static int hid_begin(struct handle *e)
+{
+    e->users++;
+    while (e->busy && !e->closing)
+        pthread_cond_wait(&hid_changed, &lock);
+    if (e->closing) {
+        e->users--;
+        pthread_cond_broadcast(&hid_changed);
+        errno = ERROR_INVALID_HANDLE;
+        return 0;
+    }
+    e->busy = 1;
+    return 1;
+}
+
+static void hid_end(struct handle *e)
+{
+    e->busy = 0;
+    e->users--;
+    pthread_cond_broadcast(&hid_changed);
+}
+
 HANDLE CreateFileW(const WCHAR *name, DWORD access, DWORD share, void *sa, DWORD disposition, DWORD flags, HANDLE templ)
 {
     char *path = utf16_to_utf8(name);
@@ -697,6 +768,10 @@ HANDLE CreateFileW(const WCHAR *name, DWORD access, DWORD share, void *sa, DWORD
     free(path);
     if (iface < 0 || iface > 1) {
         errno = ERROR_FILE_NOT_FOUND;
+        return INVALID_HANDLE;
+    }
+    if (flags & 0x40000000) { /* FILE_FLAG_OVERLAPPED */
+        errno = ERROR_NOT_SUPPORTED;
         return INVALID_HANDLE;
     }
     struct sockaddr_un addr = {.sun_family = AF_UNIX};
@@ -713,6 +788,7 @@ HANDLE CreateFileW(const WCHAR *name, DWORD access, DWORD share, void *sa, DWORD
     HANDLE h = new_handle(H_HID, &e);
     e->fd = fd;
     e->iface = iface;
+    pthread_create(&e->pump, NULL, hid_pump, e);
     return h;
 }
 
@@ -784,15 +860,26 @@ BOOL ReadFile(HANDLE h, void *buffer, DWORD len, DWORD *read, void *overlapped)
         errno = ERROR_INVALID_HANDLE;
         return 0;
     }
-    unsigned char report[REPORT_LEN];
-    ssize_t n = recv(e->fd, report, REPORT_LEN, MSG_WAITALL);
-    if (n != REPORT_LEN) {
-        errno = ERROR_DEVICE_NOT_CONNECTED;
+    pthread_mutex_lock(&lock);
+    if (!hid_begin(e)) {
+        pthread_mutex_unlock(&lock);
         return 0;
     }
-    *read = len < REPORT_LEN ? len : REPORT_LEN;
-    memcpy(buffer, report, *read);
-    return 1;
+    int cancels = e->cancels, ok = 0;
+    while (!e->count && !e->gone && !e->closing && e->cancels == cancels)
+        pthread_cond_wait(&hid_changed, &lock);
+    if (e->count) {
+        *read = len < REPORT_LEN ? len : REPORT_LEN;
+        memcpy(buffer, e->ring[e->head], *read);
+        e->head = (e->head + 1) % RING_LEN;
+        e->count--;
+        ok = 1;
+    } else {
+        errno = e->gone ? ERROR_DEVICE_NOT_CONNECTED : ERROR_OPERATION_ABORTED;
+    }
+    hid_end(e);
+    pthread_mutex_unlock(&lock);
+    return ok;
 }
 
 BOOL WriteFile(HANDLE h, const void *buffer, DWORD len, DWORD *written, void *overlapped)
@@ -807,20 +894,31 @@ BOOL WriteFile(HANDLE h, const void *buffer, DWORD len, DWORD *written, void *ov
         errno = 87; /* ERROR_INVALID_PARAMETER: not one output report */
         return 0;
     }
-    if (send(e->fd, buffer, len, MSG_NOSIGNAL) != (ssize_t)len) {
-        errno = ERROR_DEVICE_NOT_CONNECTED;
+    pthread_mutex_lock(&lock);
+    int ok = hid_begin(e);
+    pthread_mutex_unlock(&lock);
+    if (!ok)
         return 0;
-    }
-    *written = len;
-    return 1;
+    if (send(e->fd, buffer, len, MSG_NOSIGNAL) == (ssize_t)len)
+        *written = len;
+    else
+        errno = ERROR_DEVICE_NOT_CONNECTED;
+    pthread_mutex_lock(&lock);
+    hid_end(e);
+    pthread_mutex_unlock(&lock);
+    return *written == len;
 }
 
+/* Cancels the ReadFile pending on the handle; the handle stays usable. */
 BOOL CancelIoEx(HANDLE h, void *overlapped)
 {
     struct handle *e = get_handle(h, H_HID);
     if (!e)
         return 0;
-    shutdown(e->fd, SHUT_RDWR);
+    pthread_mutex_lock(&lock);
+    e->cancels++;
+    pthread_cond_broadcast(&hid_changed);
+    pthread_mutex_unlock(&lock);
     return 1;
 }
 
