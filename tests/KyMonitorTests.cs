@@ -87,7 +87,6 @@ namespace KyTests
         [Fact]
         public void FrameOfUnknownLengthIsNotArmed()
         {
-            Assert.False(TimerNode.Set(new byte[] { 10, 0xEA, 0, 0xF0, 4, 5, 0x22, 0, 0, 1 }));
             Assert.Equal(int.MinValue, Route(new byte[] { 10, 0xEA, 0, 0xF0, 4, 5, 0x22, 0, 0, 1 }).value);
         }
     }

@@ -43,7 +43,7 @@ namespace KyTests
     }
 
     /// <summary>stubs/key.py running as the USB key: what it prints, and lines typed to it.</summary>
-    sealed class Key : IDisposable
+    public sealed class Key : IDisposable
     {
         readonly Process process;
         readonly System.Text.StringBuilder output = new System.Text.StringBuilder();
@@ -59,7 +59,8 @@ namespace KyTests
 
         public string Output { get { lock (output) return output.ToString(); } }
         public void Type(string line) => process.StandardInput.WriteLine(line);
-        public bool WaitFor(string text, int ms = 8000) => StandIn.WaitFor(() => Output.Contains(text), ms);
+        /// <summary>Waits for text in what the key printed from position since on.</summary>
+        public bool WaitFor(string text, int since = 0) => StandIn.WaitFor(() => Output.IndexOf(text, since) >= 0);
         static void Assert(bool ok) => Xunit.Assert.True(ok, "key stand-in did not start");
 
         public void Dispose()

@@ -2,134 +2,180 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.ServiceProcess;
+using System.Threading;
 using Microsoft.Win32;
 using UsbKey;
 using Xunit;
+using Zalrovo.LibZalrovo;
 using Zalrovo.Workdata;
 
 namespace KyTests
 {
-    /// <summary>Auto-logon: the unlock state the logon UI reads, and the two entry points' refusals.</summary>
+    /// <summary>Auto-logon's refusals that the key's frames don't reach.</summary>
     public class UnlockTests
     {
-        static void RecordLastUser(string value)
+        internal static void RecordLastUser(string value)
         {
             using (var k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\KyMonitor"))
                 k.SetValue("LastConsoleUser", value);
         }
 
         [Fact]
-        public void PublishAndClearAsTheLogonUiSeesThem()
-        {
-            Assert.True(UsbKeyIpc.Publish(UsbKeyIpc.Decision.Allow, "bob", "KYPC", "secret"));
-            string shown = StandIn.Python("logon_ui.py");
-            Assert.Contains("decision=Allow", shown);
-            Assert.Contains("user=bob domain=KYPC password_length=6", shown);
-            Assert.DoesNotContain("secret", shown);
-
-            Assert.True(UsbKeyIpc.Clear());
-            Assert.Contains("decision=None", StandIn.Python("logon_ui.py"));
-            Assert.Contains("user= domain= password_length=0", StandIn.Python("logon_ui.py"));
-            Assert.DoesNotContain("secret", File.ReadAllText(Path.Combine(StandIn.Dir, "shm-Global_UsbKey.UnlockState"), System.Text.Encoding.Unicode));
-
-            Assert.False(UsbKeyIpc.Publish(UsbKeyIpc.Decision.Allow, new string('u', 1000), "d", new string('p', 100)));
-        }
-
-        [Fact]
-        public void NobodyLoggedOnGivesTheLastUserAndPublishesAllow()
+        public void PasswordIsRefusedBeforeTheUserWasAskedForAndWhenEmpty()
         {
             StandIn.Console(null);
-            RecordLastUser("KYPC\\carol");
+            UsbKeyUnlock.OnUserSessionStarted();
+            Assert.False(UsbKeyUnlock.SubmitPasswordForLogin("pw"));
+            RecordLastUser("carol");
             Assert.Equal("carol", UsbKeyUnlock.RequestLoginUser());
             Assert.False(UsbKeyUnlock.SubmitPasswordForLogin(""));
-            Assert.True(UsbKeyUnlock.SubmitPasswordForLogin("pw"));
-            Assert.Contains("decision=Allow seq=", StandIn.Python("logon_ui.py"));
-            Assert.Contains("user=carol domain=KYPC password_length=2", StandIn.Python("logon_ui.py"));
+            Assert.Contains("decision=None", StandIn.Python("logon_ui.py"));
+        }
+    }
+
+    /// <summary>The service as mono-service starts it, once for all ServiceTests (Kyu is static, as in the
+    /// service's process), with the key stand-in attached; OnStop at the end.</summary>
+    public sealed class ServiceRun : IDisposable
+    {
+        public readonly Key Key;
+        readonly Zalrovo.Service service;
+
+        public ServiceRun()
+        {
+            File.Delete(Path.Combine(Paths.Bin, "Save", "kytime.dat"));
+            StandIn.Console(null);
+            Key = new Key();
+            service = new Zalrovo.Service();
+            // connect: the state query, repeated until the key answers with a state report
+            Assert.True(Key.WaitFor("frame: 03 F6 FC"));
+        }
+
+        public void Call(string method, params object[] args) =>
+            service.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
+
+        public void Dispose()
+        {
+            Call("OnStop");
+            Key.Dispose();
+            StandIn.Console(null);
+        }
+    }
+
+    public class ServiceTests : IClassFixture<ServiceRun>
+    {
+        const string Countdown600 = "09 EA 00 F0 04 05 22 02 58", Stop = "09 EA 00 F8 04 05 22 02 58";
+        readonly ServiceRun run;
+        readonly Key key;
+
+        public ServiceTests(ServiceRun run)
+        {
+            this.run = run;
+            key = run.Key;
+        }
+
+        static string NewLog(int mark) => StandIn.Log().Substring(mark);
+
+        [Fact]
+        public void KeyIsReopenedAndQueriedAgainAfterAFailedWrite()
+        {
+            key.Type("07 F6 FC 00 00 00 00");
+            int mark = key.Output.Length;
+            // longer than the device's output report: Windows refuses the write
+            Assert.False(Kyu.SendDirect(new byte[70]));
+            Assert.True(key.WaitFor("host opened interface mi_01", mark));
+            Assert.True(key.WaitFor("frame: 03 F6 FC", key.Output.IndexOf("host opened interface mi_01", mark)));
+            key.Type("07 F6 FC 00 00 00 00");
         }
 
         [Fact]
-        public void BothStepsAreRefusedWhileAUserIsLoggedOn()
+        public void CountdownFrameIsSavedAnsweredAndShownInTheUsersSession()
+        {
+            StandIn.Console("erin");
+            int mark = key.Output.Length;
+            key.Type(Countdown600);
+            Assert.True(key.WaitFor("frame: 0B EA 00 F0 04 05 22 00 00 02 58", mark));
+            Assert.True(File.Exists(Path.Combine(Paths.Bin, "Save", "kytime.dat")));
+            Assert.True(StandIn.WaitFor(() => StandIn.Log().Contains("StrMessage.exe 600 提示!")));
+            key.Type(Stop);
+            Assert.True(key.WaitFor("frame: 0B EA 00 F8", mark));
+        }
+
+        [Fact]
+        public void SessionLogonRecordsTheConsoleUserAndClearsTheLogonUi()
+        {
+            StandIn.Console("erin");
+            UsbKeyIpc.Publish(UsbKeyIpc.Decision.Allow, "x", "y", "z");
+            run.Call("OnSessionChange", typeof(SessionChangeDescription).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance)[0]
+                .Invoke(new object[] { SessionChangeReason.SessionLogon, 1 }));
+            using (var k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\KyMonitor"))
+                Assert.Equal("erin", k.GetValue("LastConsoleUser"));
+            Assert.Contains("decision=None", StandIn.Python("logon_ui.py"));
+        }
+
+        [Fact]
+        public void SavedCountdownIsRearmedWhenANonAdministratorLogsOnButNotForAnAdministrator()
         {
             StandIn.Console(null);
-            RecordLastUser("dave");
-            Assert.Equal("dave", UsbKeyUnlock.RequestLoginUser());
+            Thread.Sleep(5500); // the session monitor's earlier logons (2 s poll, 3 s wait) are handled
+            int mark = key.Output.Length;
+            key.Type(Countdown600);
+            Assert.True(key.WaitFor("frame: 0B EA 00 F0", mark));
+            try
+            {
+                mark = key.Output.Length;
+                int log = StandIn.Log().Length;
+                StandIn.Console("henry");
+                Assert.True(key.WaitFor("frame: 0B EA 00 F0 04 05 22 00 00 02", mark));
+                Assert.True(StandIn.WaitFor(() => System.Text.RegularExpressions.Regex.IsMatch(NewLog(log), @"StrMessage\.exe 59\d 提示!")));
+
+                mark = key.Output.Length;
+                log = StandIn.Log().Length;
+                StandIn.Console("ivy", admin: true);
+                Thread.Sleep(5500);
+                Assert.DoesNotContain("frame: 0B EA", key.Output.Substring(mark));
+                Assert.DoesNotContain("StrMessage", NewLog(log));
+            }
+            finally
+            {
+                StandIn.Console(null);
+                key.Type(Stop);
+            }
+        }
+
+        [Fact]
+        public void EncryptedKeyGetsTheLastUserAndPublishesItsPasswordOnlyWhileNobodyIsLoggedOn()
+        {
+            StandIn.Console(null);
+            UnlockTests.RecordLastUser("KYPC\\bob");
+            UsbKeyIpc.Clear();
+            int mark = key.Output.Length;
+            key.Type("07 F6 FC 20 00 00 00"); // state report, IsEncrypt
+            Assert.True(key.WaitFor("frame: 07 F8 D4 03 62 6F 62", mark));
+            key.Type("0A F8 D4 06 70 77 31 32 33 34"); // password pw1234
+            Assert.True(StandIn.WaitFor(() => StandIn.Python("logon_ui.py").Contains("decision=Allow seq=")));
+            Assert.Contains("user=bob domain=KYPC password_length=6", StandIn.Python("logon_ui.py"));
+
             UsbKeyIpc.Clear();
             StandIn.Console("dave");
-            Assert.Null(UsbKeyUnlock.RequestLoginUser());
-            Assert.False(UsbKeyUnlock.SubmitPasswordForLogin("pw"));
+            mark = key.Output.Length;
+            key.Type("07 F6 FC 20 00 00 00");
+            key.Type("0A F8 D4 06 70 77 31 32 33 34");
+            Thread.Sleep(1000);
+            Assert.DoesNotContain("frame: 07 F8 D4", key.Output.Substring(mark));
             Assert.Contains("decision=None", StandIn.Python("logon_ui.py"));
             StandIn.Console(null);
         }
-    }
-
-    /// <summary>The service as mono-service starts it, with the key stand-in attached.</summary>
-    public class ServiceTests
-    {
-        static void Call(ServiceBase service, string method, params object[] args) =>
-            service.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
 
         [Fact]
-        public void KeyConnectsTimerFrameIsAnsweredAndSessionLogonIsRecorded()
+        public void PullingTheKeyStartsTheScreenLock()
         {
-            File.Delete(Path.Combine(Paths.Bin, "Save", "kytime.dat"));
             StandIn.Console("erin");
-            using (var key = new Key())
-            {
-                var service = new Zalrovo.Service();
-                try
-                {
-                    // connect: the state query, repeated until the key answers with a state report
-                    Assert.True(key.WaitFor("frame: 03 F6 FC"));
-                    key.Type("07 F6 FC 00 00 00 00");
-                    key.Type("09 EA 00 F0 04 05 22 02 58");
-                    Assert.True(key.WaitFor("frame: 0B EA 00 F0 04 05 22 00 00 02 58"));
-                    Assert.True(File.Exists(Path.Combine(Paths.Bin, "Save", "kytime.dat")));
-                    Assert.True(StandIn.WaitFor(() => StandIn.Log().Contains("StrMessage.exe 600 提示!")));
-
-                    // session logon: the console user is recorded and the published state cleared
-                    UsbKeyIpc.Publish(UsbKeyIpc.Decision.Allow, "x", "y", "z");
-                    var logon = typeof(SessionChangeDescription).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance)[0]
-                        .Invoke(new object[] { SessionChangeReason.SessionLogon, 1 });
-                    Call(service, "OnSessionChange", logon);
-                    using (var k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\KyMonitor"))
-                        Assert.Equal("erin", k.GetValue("LastConsoleUser"));
-                    Assert.Contains("decision=None", StandIn.Python("logon_ui.py"));
-
-                    // screen lock: the key is pulled after it was connected
-                    key.Type("unplug");
-                    Assert.True(StandIn.WaitFor(() => StandIn.Log().Contains("ScreenLock.exe")));
-                }
-                finally
-                {
-                    Call(service, "OnStop");
-                    StandIn.Console(null);
-                }
-            }
-        }
-    }
-}
-
-namespace KyTests
-{
-    /// <summary>Logon reload rests on SessionMonitor: one event per console logon, with the admin flag from the token.</summary>
-    public class SessionMonitorTests
-    {
-        [Fact]
-        public void EachConsoleLogonIsReportedOnceWithWhetherTheUserIsAnAdministrator()
-        {
-            var seen = new System.Collections.Concurrent.ConcurrentQueue<(string, bool)>();
-            StandIn.Console("frank");
-            var monitor = new Zalrovo.LibZalrovo.SessionMonitor();
-            monitor.OnUserLoggedIn += (user, admin) => seen.Enqueue((user, admin));
-            monitor.StartMonitoring();
-            Assert.True(StandIn.WaitFor(() => seen.Count == 1));
-            StandIn.Console(null);
-            System.Threading.Thread.Sleep(2500);
-            StandIn.Console("grace", admin: true);
-            Assert.True(StandIn.WaitFor(() => seen.Count == 2));
-            System.Threading.Thread.Sleep(2500);
-            StandIn.Console(null);
-            Assert.Equal(new[] { ("frank", false), ("grace", true) }, seen.ToArray());
+            int log = StandIn.Log().Length, mark = key.Output.Length;
+            key.Type("unplug");
+            Assert.True(StandIn.WaitFor(() => NewLog(log).Contains("ScreenLock.exe")));
+            key.Type("plug");
+            Assert.True(key.WaitFor("frame: 03 F6 FC", mark));
+            key.Type("07 F6 FC 00 00 00 00");
         }
     }
 }

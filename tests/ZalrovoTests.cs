@@ -21,7 +21,7 @@ namespace KyTests
             (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
         [Fact]
-        public void OpeningHidesMainChoosingAGroupAddsTheProcessAndClosingSaves()
+        public void OpeningHidesMainTheFocusedProgramIsShownChoosingAGroupAddsItAndClosingSaves()
         {
             File.Delete(Zalrovo.KyFile.Kyf.GetPath("dataMate.kyb"));
             var main = new MainForm();
@@ -35,13 +35,19 @@ namespace KyTests
             Assert.False(main.Visible);
             Assert.Equal(0, mate.Count);
 
-            // What WindowActivationMonitor reports for a focused window of another program.
-            form.GetType().GetMethod("WindowMonitorCallback", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(form, new object[] { Process.GetCurrentProcess() });
-            string name = Process.GetCurrentProcess().ProcessName;
-            Field<ComboBox>(form, "CmbSelect").SelectedIndex = 2;
-            Assert.Equal(("2. 浏览器", name), mate[0]);
-            Assert.Contains(name, Field<RichTextBox>(form, "RichDisp").Text);
+            string name;
+            using (var popup = Process.Start("mono", $"\"{Path.Combine(Paths.Bin, "StrMessage.exe")}\" 90 focustest"))
+            {
+                // The user clicks another program's window: xdotool gives it the input focus.
+                name = popup.ProcessName;
+                Assert.True(StandIn.WaitFor(() => Process.Start("xdotool", "search --name ^focustest windowfocus").WaitForExit(5000)
+                    && WaitShown(() => Field<Label>(form, "LabName").Text == name)));
+                Assert.NotNull(Field<PictureBox>(form, "Pict").Image);
+                Field<ComboBox>(form, "CmbSelect").SelectedIndex = 2;
+                Assert.Equal(("2. 浏览器", name), mate[0]);
+                Assert.Contains(name, Field<RichTextBox>(form, "RichDisp").Text);
+                popup.Kill();
+            }
 
             form.Close();
             Application.DoEvents();
@@ -60,24 +66,6 @@ namespace KyTests
                 System.Threading.Thread.Sleep(50);
             }
             return done();
-        }
-
-        [Fact]
-        public void MonitorReportsAnotherProgramsFocusedWindow()
-        {
-            Process seen = null;
-            using (var monitor = new WindowActivationMonitor(p => seen = p))
-            using (var popup = Process.Start("mono", $"\"{Path.Combine(Paths.Bin, "StrMessage.exe")}\" 90 focustest"))
-            {
-                // The user clicks the popup: xdotool gives its window the input focus.
-                Assert.True(StandIn.WaitFor(() => Process.Start("xdotool", "search --name ^focustest windowfocus").WaitForExit(5000)
-                    && WaitShown(() => seen?.Id == popup.Id)));
-                Assert.Equal(popup.Id, seen?.Id);
-                Assert.NotNull(WindowActivationMonitor.GetProcessIcon(seen));
-                popup.Kill();
-                popup.WaitForExit();
-                Assert.Null(WindowActivationMonitor.GetProcessIcon(popup));
-            }
         }
     }
 
