@@ -1,3 +1,4 @@
+extern alias KyMonitor;
 using System;
 using System.IO;
 using System.Linq;
@@ -85,6 +86,27 @@ namespace KyTests
         }
 
         [Fact]
+        public void CountdownSavedBeforeMidnightAndReadAfterItIsThirty()
+        {
+            // kytime.dat as Kyf writes it: the second of the day it was saved, the length, the frame
+            byte[] frame = Frame(0xF0, 0x22, 600);
+            using (var w = new BinaryWriter(File.Create(SavePath)))
+            {
+                w.Write(86399);
+                w.Write(frame.Length);
+                w.Write(frame);
+            }
+            TimerNode.Init();
+            Assert.True(Kyf.Read());
+            var ma = new Zalrovo.MaService();
+            int value = 0;
+            ma.OnShutdown += (c, v) => value = v;
+            ma.ProcessTimeData();
+            Assert.Equal(30, value);
+            File.Delete(SavePath);
+        }
+
+        [Fact]
         public void FrameOfUnknownLengthIsNotArmed()
         {
             Assert.Equal(int.MinValue, Route(new byte[] { 10, 0xEA, 0, 0xF0, 4, 5, 0x22, 0, 0, 1 }).value);
@@ -159,6 +181,19 @@ namespace KyTests
         }
 
         [Fact]
+        public void GuiTimerFrameWhoseCountdownHasRunOutIsThirty()
+        {
+            var ma = new Service.MaService();
+            int value = 0;
+            ma.OnShutdown += (c, v) => value = v;
+            ma.RevUSB(new byte[] { 11, 0xF0, 0xEA, 0, 0xF0, 4, 5, 0x22, 0x02, 0x58, 0 });
+            TimerNode.timeSave -= 1000; // read back 1000 s after it was saved: the 600 s are over
+            ma.ProcessTimeData();
+            Assert.Equal(30, value);
+            File.Delete(Path.Combine(Paths.Bin, "Save", "kytime.dat"));
+        }
+
+        [Fact]
         public void GuiCountdownRequestStartsStrMessageInTheUserSession()
         {
             StandIn.Console("alice");
@@ -168,6 +203,56 @@ namespace KyTests
             int before = StandIn.Log().Length;
             ProgramRun.StartMessage("x");
             Assert.Equal(before, StandIn.Log().Length);
+        }
+    }
+}
+
+namespace KyTests
+{
+    using Ksb = KyMonitor::LibZalrovo.Ksb;
+
+    /// <summary>The byte helpers behind the key's frames: LibZalrovo.Ksb, Solvodex.Ksb and NodeX.</summary>
+    public class FrameBytesTests
+    {
+        [Fact]
+        public void VariableLengthItemsDecodeEmptyAndTheLastOneCanBeDeleted()
+        {
+            Assert.Equal("", Ksb.UTF8X(Ksb.UTF8X("")));
+            byte[] items = { 1, 0x41, 1, 0x42 };
+            Assert.True(Ksb.DelectX(ref items, 2));
+            Assert.Equal(new byte[] { 1, 0x41 }, items);
+        }
+
+        [Fact]
+        public void SolvodexStringsRoundTripAndLongFramesPrintEveryLine()
+        {
+            foreach (string s in new[] { "abc", new string('x', 126), new string('y', 200) })
+                Assert.Equal(s, Solvodex.Ksb.UTF8X(Solvodex.Ksb.UTF8X(s)));
+            byte[] frame = new byte[40];
+            frame[0] = 39;
+            string[] lines = Solvodex.Ksb.StrComm(frame).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(new[] { "0000  ", "0010  ", "0020  " }, lines.Select(l => l.Substring(0, 6)));
+            Assert.Equal(8, lines[2].Split(' ').Count(b => b.Length == 2));
+            Assert.False(Solvodex.Ksb.SumCheck(new byte[] { 10, 1, 2 }));
+        }
+
+        [Fact]
+        public void NodeXRecordsFillToTheirLastByteAndReadBackFromTheStart()
+        {
+            var write = new Zalrovo.Workdata.NodeX(5);
+            byte[] record = write.Get();
+            write.Set(0x01020304);
+            write.Set((byte)9);
+            Assert.Equal(new byte[] { 6, 1, 2, 3, 4, 9 }, record);
+            var read = new Zalrovo.Workdata.NodeX(5);
+            Assert.True(read.Set(record));
+            Assert.Equal(0x01020304, read.GetInt());
+            Assert.Equal(9, read.GetByte());
+
+            var big = new Zalrovo.Workdata.NodeX(127);
+            byte[] full = big.Get();
+            for (int i = 0; i < 127; i++) big.Set((byte)i);
+            Assert.Equal(126, full[full.Length - 1]);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Threading;
@@ -84,6 +85,33 @@ namespace KyTests
             Assert.False(Kyu.SendDirect(new byte[70]));
             Assert.True(key.WaitFor("host opened interface mi_01", mark));
             Assert.True(key.WaitFor("frame: 03 F6 FC", key.Output.IndexOf("host opened interface mi_01", mark)));
+            key.Type("07 F6 FC 00 00 00 00");
+        }
+
+        [Fact]
+        public void AShortFrameWaitsBehindTheLongFramesPackets()
+        {
+            key.Type("07 F6 FC 00 00 00 00");
+            Thread.Sleep(500);
+            int mark = key.Output.Length;
+            Assert.True(Kyu.Send(new byte[100].Select(b => (byte)0x11).ToArray()));
+            Kyu.Send(0xF6, 0xFC);
+            Assert.True(key.WaitFor("frame: 03 F6 FC", mark));
+            string seen = key.Output.Substring(mark);
+            int second = seen.IndexOf("report: 00 11 11");
+            Assert.InRange(second, 0, seen.IndexOf("frame: 03 F6 FC"));
+            key.Type("07 F6 FC 00 00 00 00");
+        }
+
+        [Fact]
+        public void AManualDisconnectStaysDisconnectedUntilInitAgain()
+        {
+            Kyu.DisConnect();
+            int mark = key.Output.Length;
+            Thread.Sleep(2500);
+            Assert.DoesNotContain("host opened interface", key.Output.Substring(mark));
+            Kyu.Init(null, UsbInterface.faceSub);
+            Assert.True(key.WaitFor("frame: 03 F6 FC", mark));
             key.Type("07 F6 FC 00 00 00 00");
         }
 

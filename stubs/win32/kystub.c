@@ -408,7 +408,8 @@ typedef struct {
     int dwThreadId;
 } PROCESS_INFORMATION;
 
-/* Splits a Windows command line ("a b" quoted, "" inside quotes is a quote) into argv. */
+/* Splits a Windows command line ("a b" quoted, "" inside quotes is a quote; 2n backslashes before a
+ * quote are n backslashes, 2n+1 are n and a literal quote; other backslashes are literal) into argv. */
 static int split_command_line(const char *line, char **argv, int max)
 {
     int argc = 0;
@@ -421,7 +422,17 @@ static int split_command_line(const char *line, char **argv, int max)
         char *arg = malloc(strlen(p) + 1), *o = arg;
         int quoted = 0;
         for (; *p && (quoted || *p != ' '); p++) {
-            if (*p == '"') {
+            if (*p == '\\') {
+                size_t n = strspn(p, "\\");
+                for (size_t i = 0; i < (p[n] == '"' ? n / 2 : n); i++)
+                    *o++ = '\\';
+                if (p[n] == '"' && n % 2) {
+                    *o++ = '"';
+                    p += n;
+                } else {
+                    p += n - 1;
+                }
+            } else if (*p == '"') {
                 if (quoted && p[1] == '"') {
                     *o++ = '"';
                     p++;

@@ -238,9 +238,7 @@ namespace LibZalrovo
             StringBuilder tmpStr = new StringBuilder();
             // 分行显示 
             for (int start = Offset; start < len; start += 16) {
-                // The address column adds Offset to start, and start already begins at Offset.
-                // With Offset 2 the first row is labelled 0004.
-                tmpStr.Append(string.Format("{0:X4}  ", start + Offset));
+                tmpStr.Append(string.Format("{0:X4}  ", start));
                 tmpStr.Append(rd.StrHexLineNX(start) + Environment.NewLine);
             }
             return tmpStr.ToString();
@@ -432,7 +430,7 @@ namespace LibZalrovo
             if (len == 0 || start + len > rd.Length)
                 return false;
             int rLen = rd.Length - start - len;
-            if (rLen <= 0)
+            if (rLen < 0)
                 return false;
             byte[] dst = new byte[rLen];
             Array.Copy(rd, start + len, dst, 0, rLen);
@@ -470,12 +468,13 @@ namespace LibZalrovo
         public static string UTF8X(this byte[] rDat, int start) {
             if (rDat == null)
                 return "";
-            // The payload length is the encoded size minus the prefix width. A malformed prefix
-            // gives 0 or a negative number, and Copy then returns NullX, which decodes to a
-            // one-character string "\0".
+            // The payload length is the encoded size minus the prefix width. An empty payload or
+            // a malformed prefix gives 0 or a negative number, which decodes to "".
             int widthX = rDat.WidthX(start);
             // 获取字符串的数据长度，指除变长编码的宽度
             int utfLen = rDat.GetX(start) - widthX;
+            if (utfLen <= 0)
+                return "";
 
             byte[] dat = Ksb.Copy(rDat, start + widthX, utfLen);
             if (dat == null)
@@ -671,7 +670,7 @@ namespace LibZalrovo
         /// 返回一个字符串copy
         /// </summary>
         public static string CopyRevStr(this byte[] rd) {
-            byte[] copy = rd?.Copy(3);
+            byte[] copy = rd?.Length > 3 ? rd.Copy(3) : null;
             if (copy == null)
                 return null;
             return Encoding.UTF8.GetString(copy);
@@ -705,6 +704,8 @@ namespace LibZalrovo
                 return "";
             if (max <= 3) // 不返回...，因为用户设置长度太短，没有文本只有省略号不会占用太多的显示空间
                 return "...";
+            if (str.Sum(c => c > 127 ? 2 : 1) <= max)
+                return str;
             max -= 3;  // 返回的长度在包含三个...
             int lenC = 0; //当前计数器
             int index = 0; // index 比计数器（lenC）小一

@@ -154,8 +154,11 @@ namespace Service
                         {
                             TimerNode.timeStart = 30;
                         }
-                        // Example: saved at 1000 with 600 seconds left, now 1100, leaves 500.
-                        TimerNode.timeStart -= nowTime - TimerNode.timeSave;
+                        else
+                        {
+                            // Example: saved at 1000 with 600 seconds left, now 1100, leaves 500.
+                            TimerNode.timeStart -= nowTime - TimerNode.timeSave;
+                        }
                         SetShutdown(TimerNode.timeStart);
                         break;
                     case 0x32:

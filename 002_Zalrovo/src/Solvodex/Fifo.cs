@@ -53,7 +53,7 @@ namespace Solvodex
             // the next message starts clean.
             if (pPush > 0)
             {
-                if (len + pPush >= MaxBuff - 1 || 2 + len > dat.Length)
+                if (len + pPush > MaxBuff || 2 + len > dat.Length)
                 {
                     pPush = 0;
                     return null;

@@ -77,7 +77,7 @@ public static class Ksb {
         // The first byte is taken as the frame length minus one, so the printable span is rd[0]+1
         // bytes, and at most 16 of them are printed per line.
         int len = rd[0] + 1;
-        if (len + start > rd.Length) return null;
+        if (len > rd.Length || start >= len) return null;
         var Num = Math.Min(16, len - start);
         var Sb = new System.Text.StringBuilder();
         for (int i = 0; i < Num; i++) {
@@ -97,7 +97,7 @@ public static class Ksb {
         var Sb = new System.Text.StringBuilder();
         for (int i = Offset; i < len; i += 16) {
             // Each line is prefixed with a four-digit hex offset; 16 bytes are printed per line.
-            Sb.Append($"{i + Offset:X4}  ");
+            Sb.Append($"{i:X4}  ");
             Sb.Append(StrHexLineNX(rd, i) + Environment.NewLine);
         }
         return Sb.ToString();
@@ -228,7 +228,7 @@ public static class Ksb {
         // the low 8 bits stored at index len. The buffer must therefore be at least len+1 bytes
         // long.
         var len = rd[0];
-        if (len < 2 || len > 63) return false;
+        if (len < 2 || len > 63 || len >= rd.Length) return false;
         var Sum = (int)rd[1];
         for (int i = 2; i < len; i++) {
             Sum += rd[i];
@@ -241,7 +241,7 @@ public static class Ksb {
         var len = rd[0];
         // The bounds here start at 3 while Sum accepts 2, so a two-byte frame can be stamped but
         // not checked.
-        if (len < 3 || len > 63) return false;
+        if (len < 3 || len > 63 || len >= rd.Length) return false;
         var Sum = (int)rd[1];
         for (int i = 2; i < len; i++) {
             Sum += rd[i];
@@ -282,18 +282,18 @@ public static class Ksb {
             if (str is null) return new byte[] { 129 };
             byte[] rd = str.UTF8();
             if (rd is null) return new byte[] { 129 };
-            // Short strings get a single prefix byte holding the byte count; strings from 128
-            // bytes up to 0x7FFD bytes get a two-byte big-endian count. Longer input leaves the
-            // result null.
-            if (rd.Length < 128) {
+            // The length counts the prefix itself, as GetX reads it. Strings under 127 bytes get a
+            // single prefix byte, 0x80 | length; strings from 127 bytes up to 0x7FFD bytes get a
+            // two-byte big-endian length. Longer input leaves the result null.
+            if (rd.Length < 127) {
                 rtv = new byte[rd.Length + 1];
                 Array.Copy(rd, 0, rtv, 1, rd.Length);
-                rtv[0] = (byte)rd.Length;
+                rtv[0] = (byte)(0x80 | rtv.Length);
             } else if (rd.Length < 0x7FFE) {
                 rtv = new byte[rd.Length + 2];
                 Array.Copy(rd, 0, rtv, 2, rd.Length);
-                rtv[0] = (byte)(rd.Length >> 8);
-                rtv[1] = (byte) rd.Length;
+                rtv[0] = (byte)(rtv.Length >> 8);
+                rtv[1] = (byte) rtv.Length;
             }
             return rtv;
         } catch (Exception) {

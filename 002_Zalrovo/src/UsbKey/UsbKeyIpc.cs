@@ -47,6 +47,7 @@ namespace UsbKey
         private static IntPtr _hMap = IntPtr.Zero;
         private static IntPtr _view = IntPtr.Zero;
         private static IntPtr _sa = IntPtr.Zero;
+        private static IntPtr _hEvent = IntPtr.Zero;
         private static bool _inited = false;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -79,6 +80,9 @@ namespace UsbKey
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool SetEvent(IntPtr h);
 
+        [DllImport("kernel32.dll")]
+        private static extern IntPtr LocalFree(IntPtr h);
+
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool ConvertStringSecurityDescriptorToSecurityDescriptorW(
             string sddl, uint revision, out IntPtr sd, IntPtr sdSize);
@@ -92,27 +96,37 @@ namespace UsbKey
         public static void Signal()
         {
             // Creates the event as manual-reset, or opens it if it already exists. SetEvent leaves
-            // it signalled until a waiter resets it, so a signal sent before the waiter starts is
-            // not lost.
-            IntPtr e = CreateEventW(GetSa(), true, false, EventName);
-            if (e != IntPtr.Zero && e != new IntPtr(-1))
+            // it signalled until a waiter resets it, and the handle is kept until Shutdown so the
+            // event lives on: a signal sent before the waiter starts is not lost.
+            lock (_lock)
             {
-                SetEvent(e);
-                CloseHandle(e);
-                Zalrovo.LibZalrovo.Log.Write("[UsbKeyIpc] 已发出Signal事件(唤醒CP)", EventLogEntryType.Information);
+                IntPtr e = _hEvent != IntPtr.Zero ? _hEvent : CreateEventW(GetSa(), true, false, EventName);
+                if (e != IntPtr.Zero && e != new IntPtr(-1))
+                {
+                    _hEvent = e;
+                    SetEvent(e);
+                    Zalrovo.LibZalrovo.Log.Write("[UsbKeyIpc] 已发出Signal事件(唤醒CP)", EventLogEntryType.Information);
+                }
+                else Zalrovo.LibZalrovo.Log.Write($"[UsbKeyIpc] 创建Signal事件失败, Win32错误码: {Marshal.GetLastWin32Error()}", EventLogEntryType.Warning);
             }
-            else Zalrovo.LibZalrovo.Log.Write($"[UsbKeyIpc] 创建Signal事件失败, Win32错误码: {Marshal.GetLastWin32Error()}", EventLogEntryType.Warning);
         }
 
         public static void Shutdown()
         {
             lock (_lock)
             {
-                // Teardown order is view, mapping handle, then the security attributes, the
-                // reverse of creation. Clearing _inited lets the next call map again.
+                // Teardown order is event, view, mapping handle, then the security attributes and
+                // their descriptor, the reverse of creation. Clearing _inited lets the next call
+                // map again.
+                if (_hEvent != IntPtr.Zero) { CloseHandle(_hEvent); _hEvent = IntPtr.Zero; }
                 if (_view != IntPtr.Zero) { UnmapViewOfFile(_view); _view = IntPtr.Zero; }
                 if (_hMap != IntPtr.Zero) { CloseHandle(_hMap); _hMap = IntPtr.Zero; }
-                if (_sa != IntPtr.Zero) { Marshal.FreeHGlobal(_sa); _sa = IntPtr.Zero; }
+                if (_sa != IntPtr.Zero)
+                {
+                    LocalFree(Marshal.ReadIntPtr(_sa, (int)Marshal.OffsetOf(typeof(SECURITY_ATTRIBUTES), "lpSecurityDescriptor")));
+                    Marshal.FreeHGlobal(_sa);
+                    _sa = IntPtr.Zero;
+                }
                 _inited = false;
             }
         }
@@ -182,8 +196,8 @@ namespace UsbKey
             if (_sa != IntPtr.Zero) return _sa;
 
             IntPtr sd = IntPtr.Zero;
-            // Revision 1 is SDDL_REVISION_1. The descriptor in sd is kept for the life of the
-            // process because _sa points to it, and Shutdown frees only the struct.
+            // Revision 1 is SDDL_REVISION_1. The descriptor in sd is kept as long as _sa points to
+            // it; Shutdown frees both.
             if (!ConvertStringSecurityDescriptorToSecurityDescriptorW(Sddl, 1, out sd, IntPtr.Zero))
                 return IntPtr.Zero;
 

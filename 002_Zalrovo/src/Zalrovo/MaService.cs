@@ -108,10 +108,11 @@ namespace Zalrovo
                         || curTime > TimerNode.timeSave + TimerNode.timeStart) {
                             TimerNode.timeStart = 30;
                         }
-                        // The elapsed time is subtracted from the remaining time. Saved at 1000
-                        // with 600 left and read at 1100, this leaves 500. After the reset above,
-                        // it can go negative.
-                        TimerNode.timeStart -= (curTime - TimerNode.timeSave);
+                        else {
+                            // The elapsed time is subtracted from the remaining time. Saved at 1000
+                            // with 600 left and read at 1100, this leaves 500.
+                            TimerNode.timeStart -= (curTime - TimerNode.timeSave);
+                        }
                         SetShutdown(TimerNode.timeStart);
                         break;
 

@@ -647,6 +647,8 @@ namespace Zalrovo.LibZalrovo
 		/// </summary>
 		public static void DisConnect()
 		{
+			// The reconnect loop is stopped first, so it cannot reopen the device; Init starts it again.
+			StopAutoConnect();
 			lock (_connectionLock) { bConnected = false; } //设置状态;
 			// The flag is cleared first so that senders stop, and the pause gives in-flight writes
 			// time to finish before the handle closes.
@@ -696,8 +698,7 @@ namespace Zalrovo.LibZalrovo
 				{
 					// 检查是否需要重连
 					bool needReconnect = false;
-					// Reconnect is attempted only while the flag is false. A manual DisConnect
-					// therefore gets reconnected on the next pass if the loop is still running.
+					// Reconnect is attempted only while the flag is false.
 					lock (_connectionLock) { needReconnect = !bConnected; }
 
 					if (needReconnect)
@@ -768,8 +769,16 @@ namespace Zalrovo.LibZalrovo
 			}
 			else
 			{
-				// 短消息：直接发送
-				return SendDirect(d);
+				// 短消息：直接发送; while a long message is being sent it waits behind its packets
+				lock (_sendLock)
+				{
+					if (_isSending)
+					{
+						SendWait.Enqueue(d);
+						return true;
+					}
+					return SendDirect(d);
+				}
 			}
 		}
 

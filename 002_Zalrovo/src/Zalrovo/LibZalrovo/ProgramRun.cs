@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace Zalrovo.LibZalrovo
@@ -494,13 +495,14 @@ namespace Zalrovo.LibZalrovo
             if (string.IsNullOrEmpty(input))
                 return string.Empty;
 
-            // 转义双引号
-            string escaped = input.Replace("\"", "\"\"");
+            // 转义双引号: backslashes before a quote are doubled, so they stay backslashes
+            string escaped = Regex.Replace(input, @"(\\+)(?="")", "$1$1").Replace("\"", "\"\"");
 
             // Quotes are doubled first, then the whole value is wrapped when it has a space or a
-            // quote. Examples: a"b becomes "a""b", say hi becomes "say hi", and abc stays abc.
+            // quote, with its trailing backslashes doubled before the closing quote. Examples: a"b
+            // becomes "a""b", say hi becomes "say hi", say hi\ becomes "say hi\\", and abc stays abc.
             if (escaped.Contains(" ") || escaped.Contains("\""))
-                return $"\"{escaped}\"";
+                return $"\"{Regex.Replace(escaped, @"(\\+)$", "$1$1")}\"";
 
             return escaped;
         }

@@ -486,7 +486,7 @@ namespace Zalrovo.Workdata
                             rDisp += "未知错误";
                             break;
                         case TipsOK:
-                            rDisp += "未知错误";
+                            rDisp += "接收成功";
                             break;
                         default:
                             rDisp += "无效指令或按键值";
@@ -562,6 +562,9 @@ namespace Zalrovo.Workdata
                             break;
                         case SdCheckVer:
                             rDisp += "确认版本";
+                            break;
+                        case SdErase:
+                            rDisp += "擦除Flash";
                             break;
                         default:
                             rDisp += "无效指令或按键值";

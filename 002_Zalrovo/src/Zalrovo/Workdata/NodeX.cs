@@ -11,9 +11,9 @@ namespace Zalrovo.Workdata
         readonly int max;
         public NodeX(int _max)
         {
-            // One extra byte for the header, two when the payload exceeds 128. For example, 10
-            // gives a 11-byte buffer and 200 gives 202.
-            if(_max > 128)
+            // One extra byte for the header, two when the buffer would reach 128 bytes. For
+            // example, 10 gives a 11-byte buffer, 127 gives 129 and 200 gives 202.
+            if(_max >= 127)
             {
                 max = _max + 2;
             }
@@ -51,6 +51,7 @@ namespace Zalrovo.Workdata
                 return false;
             }
             rDat = dat;
+            Reset();
             DataPop();
             return true;
         }
@@ -84,22 +85,21 @@ namespace Zalrovo.Workdata
         
         public void Set8(int d)
         {
-            // A write that would reach the last byte is dropped without notice, so the final byte
-            // of the buffer is never filled by these setters.
-            if (start + 1 >= max) return;
+            // A write that would run past the last byte is dropped without notice.
+            if (start + 1 > max) return;
             rDat[start++] = (byte)d;
         }
 
         public void Set16(int d)
         {
-            if (start + 2 >= max) return;
+            if (start + 2 > max) return;
             rDat[start++] = (byte)(d >> 8);
             rDat[start++] = (byte)d;
         }
 
         public void Set32(int d)
         {
-            if (start + 4 >= max) return;
+            if (start + 4 > max) return;
             rDat[start++] = (byte)(d >> 24);
             rDat[start++] = (byte)(d >> 16);
             rDat[start++] = (byte)(d >> 8);
@@ -108,20 +108,20 @@ namespace Zalrovo.Workdata
 
         public void Set(byte d)
         {
-            if (start + 1 >= max) return;
+            if (start + 1 > max) return;
             rDat[start++] = d;
         }
         
         public void Set(short d)
         {
-            if (start + 2 >= max) return;
+            if (start + 2 > max) return;
             rDat[start++] = (byte)(d >> 8);
             rDat[start++] = (byte)d;
         }
 
         public void Set(int d)
         {
-            if (start + 4 >= max) return;
+            if (start + 4 > max) return;
             rDat[start++] = (byte)(d >> 24);
             rDat[start++] = (byte)(d >> 16);
             rDat[start++] = (byte)(d >> 8);
@@ -132,14 +132,14 @@ namespace Zalrovo.Workdata
         {
             // Reads past the guard return 0 without moving the cursor, so a short record reads as
             // zeros rather than throwing.
-            if (start + 1 >= max)
+            if (start + 1 > max)
                 return 0;
             return rDat[start++];
         }
 
         public short GetShort()
         {
-            if (start + 2 >= max)
+            if (start + 2 > max)
                 return 0;
             // C# evaluates operands left to right, so the first byte read is the high byte.
             return (short)((rDat[start++] << 8) | rDat[start++]);
@@ -147,7 +147,7 @@ namespace Zalrovo.Workdata
 
         public int GetInt()
         {
-            if (start + 4 >= max)
+            if (start + 4 > max)
                 return 0;
             return (rDat[start++] << 24) | (rDat[start++] << 16) | (rDat[start++] << 8) | rDat[start++];
         }

@@ -247,7 +247,8 @@ namespace Zalrovo.Workdata
                     {
                         d = "";
                     }
-                    user = u;
+                    // LastLoggedOnUser is usually domain-prefixed (".\alice", "PC1\alice").
+                    user = u.Substring(u.LastIndexOf('\\') + 1);
                     domain = d ?? "";
                     return true;
                 }
