@@ -1,5 +1,7 @@
+extern alias ZalrovoDll;
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -14,6 +16,8 @@ using Zalrovo.LibZalrovo;
 
 namespace KyTests
 {
+    using Ksb = ZalrovoDll::LibZalrovo.Ksb;
+
     /// <summary>Zalrovo.dll: the shortcut-match window as the example program opens it.</summary>
     public class GroupMateTests
     {
@@ -158,6 +162,42 @@ namespace KyTests
         }
 
         [Fact]
+        public void ListXSortsItsEntriesByteByByte()
+        {
+            var list = new ListX();
+            list.Add(new byte[] { 2, 1 });
+            list.Add(new byte[] { 1 });
+            list.Add(new byte[] { 2, 0 });
+            list.Sort();
+            Assert.Equal(new[] { new byte[] { 1 }, new byte[] { 2, 0 }, new byte[] { 2, 1 } }, list);
+        }
+
+        [Fact]
+        public void LengthPrefixedFieldsDecodeEmptyAndFull127ByteFieldsAndTheLastOneCanBeDeleted()
+        {
+            Assert.Equal("", Ksb.UTF8X(Ksb.UTF8X("")));
+            string text = new string('a', 127);
+            var kyb = new ZalrovoDll::LibZalrovo.Kyb();
+            kyb.Bytes(Ksb.UTF8X(text));
+            Assert.Equal(text, kyb.UTF8X(0));
+            byte[] items = { 1, 0x41, 1, 0x42 };
+            Assert.True(Ksb.DelectX(ref items, 2));
+            Assert.Equal(new byte[] { 1, 0x41 }, items);
+        }
+
+        [Fact]
+        public void HighlightingLinesUpToTheLastOneColoursThemToTheEnd()
+        {
+            using (var box = new RichTextBox { Text = "ab\ncd" })
+            {
+                box.CreateControl();
+                KsSet.KyControl.KyRichTextBox.HighlightLine(box, new[] { 0, 1 });
+                box.Select(4, 1);
+                Assert.Equal(Color.Yellow, box.SelectionColor);
+            }
+        }
+
+        [Fact]
         public void KyListKeepsItsMaximumAndRemovesTheSelection()
         {
             var list = new KyList<int>(3) { };
@@ -180,6 +220,24 @@ namespace KyTests
             list.currID = 1;
             Assert.True(list.Up());
             Assert.Equal(new[] { "d", "a" }, list);
+        }
+
+        [Fact]
+        public void ListStringInitHoldsBlanksAFullListInsertsAtItsEndAndOneLetterEntriesSave()
+        {
+            var blanks = new ListString();
+            blanks.Init(3);
+            Assert.Equal(new[] { "", "", "" }, blanks);
+            var full = new ListString(2);
+            full.Add("a");
+            full.Add("b");
+            Assert.True(full.Insert(2, "c"));
+            Assert.Equal(new[] { "a", "c" }, full);
+            var one = new ListString();
+            one.Add("x");
+            var back = new ListString();
+            back.Set(one.Get());
+            Assert.Equal(new[] { "x" }, back);
         }
 
         [Fact]

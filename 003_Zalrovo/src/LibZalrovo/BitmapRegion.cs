@@ -27,8 +27,8 @@ namespace LibZalrovo
                 form.Height = control.Height;
                 form.FormBorderStyle = FormBorderStyle.None;
                 form.BackgroundImage = bitmap;
-                GraphicsPath graphicsPath = CalculateControlGraphicsPath(bitmap);
-                form.Region = new Region(graphicsPath);
+                using (GraphicsPath graphicsPath = CalculateControlGraphicsPath(bitmap))
+                    form.Region = new Region(graphicsPath);
             }
             else if (control is Button)//如果control是一个button按钮
             {
@@ -36,8 +36,8 @@ namespace LibZalrovo
                 button.Text = "";
                 button.Cursor = Cursors.Hand;
                 button.BackgroundImage = bitmap;
-                GraphicsPath graphicsPath = CalculateControlGraphicsPath(bitmap);
-                button.Region = new Region(graphicsPath);
+                using (GraphicsPath graphicsPath = CalculateControlGraphicsPath(bitmap))
+                    button.Region = new Region(graphicsPath);
             }
         }
         /// <summary>

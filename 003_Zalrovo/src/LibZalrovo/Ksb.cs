@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 
 namespace LibZalrovo
@@ -301,9 +302,7 @@ namespace LibZalrovo
             StringBuilder str = new StringBuilder();
             for (int i = Offset; i < length; i += 16)
             {
-                // The printed address is i + Offset while i already starts at Offset, so the
-                // column shows twice the offset. For Offset 0 it shows 0000, 0010, and so on.
-                str.Append((string.Format("{0:X4}  ", i + Offset))); // 起始位置值
+                str.Append((string.Format("{0:X4}  ", i))); // 起始位置值
                 str.Append(rd.StrHexLineNX(i) + Environment.NewLine); //每次执行都附带换行
             }
             return str.ToString();
@@ -624,7 +623,7 @@ namespace LibZalrovo
 
         public static string CopyRevStr(this byte[] rd)
         {
-            byte[] para = rd != null ? Copy(rd, 3) : null;
+            byte[] para = rd?.Length > 3 ? Copy(rd, 3) : null;
             if (para == null)
             {
                 return null;
@@ -742,9 +741,8 @@ namespace LibZalrovo
                 return false;
             }
             int count = rd.Length - start - len;
-            // A field that runs to the end of the array leaves count at 0 and is not removed. Only
-            // a field with data after it can be deleted.
-            if (count <= 0)
+            // A field that runs to the end of the array leaves count at 0 and is cut off.
+            if (count < 0)
             {
                 return false;
             }
@@ -790,13 +788,16 @@ namespace LibZalrovo
             }
             int w = WidthX(rDat, start);
             int len = GetX(rDat, start) - w;
+            // An empty field or a corrupt header leaves no payload, which decodes to "".
+            if (len <= 0)
+            {
+                return "";
+            }
             byte[] rd = rDat.Copy(start + w, len);
             if (rd == null)
             {
                 return "";
             }
-            // A corrupt header gives a Copy failure. Copy returns a one-byte zero array, which
-            // decodes to a single NUL character, not "".
             return rd.UTF8() ?? "";
         }
 
@@ -835,6 +836,11 @@ namespace LibZalrovo
             if (max <= 3)
         {
                 return "...";
+            }
+            // A string that fits max whole is kept as it is.
+            if (str.Sum(a => (a > 127) ? 2 : 1) <= max)
+            {
+                return str;
             }
             max -= 3;
             //计算字符串长度，注意汉字占用两字节

@@ -202,9 +202,8 @@ namespace LibZalrovo
                 return null;
             }
             int len = GetX(start);
-            // The field's end is not checked against rDat, so a header that claims too much throws
-            // in Array.Copy.
-            if ((len == ErrorX) || (start >= rDat.Length))
+            // A header that claims more than rDat holds gives null.
+            if ((len == ErrorX) || (start + len > rDat.Length))
             {
                 return null;
             }
@@ -294,7 +293,8 @@ namespace LibZalrovo
                     return "";
                 }
                 byte[] rDat = null;
-                if (len < MaxX8)
+                // The header's own width decides: a one-byte header holds payloads up to 127 bytes.
+                if (Ksb.WidthX(this.rDat, start) == 1)
                 {
                     len--;
                     rDat = new byte[len];

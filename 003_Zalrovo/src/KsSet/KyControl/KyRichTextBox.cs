@@ -108,8 +108,9 @@ namespace KsSet.KyControl
                 int start = richTextBox.GetFirstCharIndexFromLine(sel[0]);
                 // The end is the first character of the line after sel[1], so the newline is
                 // included. If that line does not exist, GetFirstCharIndexFromLine returns -1 and
-                // the length comes out negative.
-                int length = richTextBox.GetFirstCharIndexFromLine(sel[1] + 1) - start;
+                // the end of the text is taken.
+                int next = richTextBox.GetFirstCharIndexFromLine(sel[1] + 1);
+                int length = (next < 0 ? richTextBox.TextLength : next) - start;
 
                 // 选中文本
                 richTextBox.SelectionStart = start;
@@ -285,8 +286,7 @@ namespace KsSet.KyControl
             if (sel.IsDisable)
             {
                 rich.SelectAll();
-                // Clearing uses SystemColors.Control, not BackColor as the other overloads do.
-                rich.SelectionBackColor = SystemColors.Control;
+                rich.SelectionBackColor = rich.BackColor;
                 rich.DeselectAll();
                 return;
             }
@@ -313,7 +313,7 @@ namespace KsSet.KyControl
                 endPos = Math.Min(endPos, rich.TextLength);
 
                 rich.SelectAll();
-                rich.SelectionBackColor = SystemColors.Control;
+                rich.SelectionBackColor = rich.BackColor;
 
                 rich.SelectionStart = startPos;
                 rich.SelectionLength = endPos - startPos;

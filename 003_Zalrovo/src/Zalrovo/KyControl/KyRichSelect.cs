@@ -106,7 +106,7 @@ namespace Zalrovo.KyControl
 
                 // 空内容强制禁用
                 if (rtb.Text == "")
-                    o.SetDisable();
+                    n.SetDisable();
 
                 // 状态变化才触发
                 if (o.Start != n.Start || o.Stop != n.Stop)

@@ -49,8 +49,8 @@ namespace Zalrovo.LibKy
             {
                 Rectangle screenArea = Screen.PrimaryScreen.WorkingArea;
                 formCurr.Location = new Point(
-                    (screenArea.Width - formCurr.Width) / 2,
-                    (screenArea.Height - formCurr.Height) / 2
+                    screenArea.Left + (screenArea.Width - formCurr.Width) / 2,
+                    screenArea.Top + (screenArea.Height - formCurr.Height) / 2
                 );
                 return;
             }

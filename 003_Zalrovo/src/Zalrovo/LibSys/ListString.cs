@@ -38,7 +38,7 @@ public class ListString : IEnumerable<string>
         isChanged = false;
         _data.Clear();
         for (int i = 0; i < max; i++)
-            Add("");
+            _data.Add("");
     }
 
     public void Set(byte[] dat)
@@ -57,9 +57,8 @@ public class ListString : IEnumerable<string>
 
     public byte[] Get()
     {
-        // A single entry that is one character long is written as one zero byte rather than in the
-        // usual per-entry format.
-        if (Count == 1 && _data[0].Length == 1) return [0];
+        // A single empty entry is written as one zero byte, an empty field.
+        if (Count == 1 && _data[0].Length == 0) return [0];
         var utf8 = new UTF8Encoding(false);
         byte[] result;
         if (_data is null || _data.Count == 0) result = [];
@@ -181,6 +180,8 @@ public class ListString : IEnumerable<string>
         if (index < 0 || index > _data.Count || string.IsNullOrEmpty(Data)) return false;
         // Insert makes room by dropping the last entry, unlike Add, which drops the first.
         if (_data.Count >= MaxCount) _data.RemoveAt(_data.Count - 1);
+        // The drop may have shortened the list below index.
+        if (index > _data.Count) index = _data.Count;
         _data.Insert(index, Data);
         isChanged = true;
         return true;
@@ -256,6 +257,8 @@ public class ListString : IEnumerable<string>
         if (index < 0 || index > _data.Count) index = _data.Count; 
         var valid = items.Where(x => !string.IsNullOrEmpty(x)).ToList(); // 过滤空字符串
         if (valid.Count == 0) return false;
+        //确保不超过 MaxCount，只保留末尾
+        if (valid.Count > MaxCount) valid = valid.Skip(valid.Count - MaxCount).ToList();
 
         // 确保不会超过 MaxCount（预先删除末尾多余元素）
         int needRemoveFromEnd = _data.Count + valid.Count - MaxCount;

@@ -265,6 +265,9 @@ namespace Zalrovo.LibSys
             // Filter: remove empty data
             var valid = items.Where(x => !string.IsNullOrEmpty(x.data)).ToList();
             if (valid.Count == 0) return false;
+            // If the incoming items alone exceed MaxCount, keep only the last MaxCount
+            if (valid.Count > MaxCount)
+                valid = valid.Skip(valid.Count - MaxCount).ToList();
 
             // Truncate if necessary (remove any insertion that causes overflow)
             int overflow = (_data.Count + valid.Count) - MaxCount;

@@ -392,6 +392,9 @@ namespace Zalrovo.LibZalrovo
         /// <summary>断开usb hid连接</summary>
         public static void DisConnect()
         {
+            // The connection loop is stopped first, so it cannot reopen the device; Init starts it
+            // again.
+            StopAutoConnect();
             lock (_connectionLock)
             {
                 isConnected = false;
@@ -469,8 +472,17 @@ namespace Zalrovo.LibZalrovo
             }
             else
             {
-                // 小数据直接发送（SendDelayMs 延时逻辑在 SendDirect 内部）
-                return SendDirect(byData);
+                // 小数据直接发送（SendDelayMs 延时逻辑在 SendDirect 内部）; while a large frame is being
+                // sent, it waits behind its packets
+                lock (_sendLock)
+                {
+                    if (_isSending)
+                    {
+                        SendWait.Enqueue(byData);
+                        return true;
+                    }
+                    return SendDirect(byData);
+                }
             }
         }
 

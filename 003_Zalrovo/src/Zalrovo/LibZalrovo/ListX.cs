@@ -345,7 +345,12 @@ namespace Zalrovo.LibZalrovo
         }
         public void Sort()
         {
-            _data.Sort();
+            // Byte by byte, then the shorter first: List.Sort has no default order for byte arrays.
+            _data.Sort((a, b) =>
+            {
+                int c = a.Zip(b, (x, y) => x.CompareTo(y)).FirstOrDefault(d => d != 0);
+                return c != 0 ? c : a.Length.CompareTo(b.Length);
+            });
             isChanged = true;
         }
         public void Sort(IComparer<byte[]> comparer)

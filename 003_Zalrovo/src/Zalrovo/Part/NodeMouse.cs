@@ -159,10 +159,8 @@ namespace Zalrovo.Part
 
                 if (Wheel > 0)
                 {
-                    // The up bit is shown with the "down" label and the clear bit with the "up"
-                    // label; keep this mapping in step with how the device reads the bit.
-                    if (WheelIsUp) sKey += "+" + ML.GetText("Sct_WheelDown", "滚轮下移");
-                    else sKey += "+" + ML.GetText("Sct_WheelUp", "滚轮上移");
+                    if (WheelIsUp) sKey += "+" + ML.GetText("Sct_WheelUp", "滚轮上移");
+                    else sKey += "+" + ML.GetText("Sct_WheelDown", "滚轮下移");
 
                     // Appends the looked-up amount, not the stored index; index 3 appends 3, index
                     // 4 appends 5.
