@@ -89,7 +89,7 @@ internal class Program
                         Console.WriteLine(string.Format("⚠ 服务状态异常: {0}", sc.Status));
                     }
                 }
-                catch (InvalidOperationException ex)
+                catch (Exception ex) when (ex is InvalidOperationException || ex is System.ServiceProcess.TimeoutException)
                 {
                     // 服务可能需要更长时间启动，给出警告但不失败
                     Console.WriteLine("⚠ 服务启动过程中出现警告: " + ex.Message);
@@ -175,7 +175,7 @@ internal class Program
     /// <param name="command">要执行的命令</param>
     private static void ExecuteCommand(string command)
     {
-        Process process = new Process
+        using Process process = new Process
         {
             StartInfo = new ProcessStartInfo
             {
@@ -371,7 +371,7 @@ internal class Program
     {
         try
         {
-            var p = new Process();
+            using var p = new Process();
             p.StartInfo = new ProcessStartInfo
             {
                 FileName = "C:\\Windows\\System32\\sc.exe",
