@@ -72,23 +72,26 @@ namespace KyTests
             Assert.Equal((0xF1, 0), Route(Frame(0xF1, 0x22, 600)));
         }
 
-        [Fact]
-        public void ReadAfterSaveRearmsTheCountdown()
+        /// <summary>The logon reload: the saved timer read back and processed.</summary>
+        static int Reload()
         {
-            Route(Frame(0xF0, 0x22, 600));
             TimerNode.Init();
             Assert.True(Kyf.Read());
             var ma = new Zalrovo.MaService();
             int value = 0;
             ma.OnShutdown += (c, v) => value = v;
             ma.ProcessTimeData();
-            Assert.InRange(value, 598, 600);
+            return value;
         }
 
         [Fact]
-        public void CountdownSavedBeforeMidnightAndReadAfterItIsThirty()
+        public void ReadAfterSaveRearmsTheCountdownAndAfterMidnightGivesThirty()
         {
-            // kytime.dat as Kyf writes it: the second of the day it was saved, the length, the frame
+            Route(Frame(0xF0, 0x22, 600));
+            Assert.InRange(Reload(), 598, 600);
+
+            // kytime.dat as Kyf writes it: the second of the day it was saved (the day's last),
+            // the length, the frame
             byte[] frame = Frame(0xF0, 0x22, 600);
             using (var w = new BinaryWriter(File.Create(SavePath)))
             {
@@ -96,13 +99,7 @@ namespace KyTests
                 w.Write(frame.Length);
                 w.Write(frame);
             }
-            TimerNode.Init();
-            Assert.True(Kyf.Read());
-            var ma = new Zalrovo.MaService();
-            int value = 0;
-            ma.OnShutdown += (c, v) => value = v;
-            ma.ProcessTimeData();
-            Assert.Equal(30, value);
+            Assert.Equal(30, Reload());
             File.Delete(SavePath);
         }
 
