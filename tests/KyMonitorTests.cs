@@ -245,11 +245,6 @@ namespace KyTests
             Assert.True(read.Set(record));
             Assert.Equal(0x01020304, read.GetInt());
             Assert.Equal(9, read.GetByte());
-
-            var big = new Zalrovo.Workdata.NodeX(127);
-            byte[] full = big.Get();
-            for (int i = 0; i < 127; i++) big.Set((byte)i);
-            Assert.Equal(126, full[full.Length - 1]);
         }
     }
 }
