@@ -33,9 +33,8 @@ namespace StrMessage
             {
                 // Zero or negative means plain message mode, where the second argument is the
                 // body.
-                string message = args.Length >= 2 ? args[1] : "显示内容空...";
                 strTitle = "提示信息";
-                Message.Text = message;
+                Message.Text = args.Length >= 2 ? args[1] : "显示内容空...";
 
                 // 设置显示时间
                 InitializeTimer(TimerDelayDisplay);
@@ -44,9 +43,8 @@ namespace StrMessage
             else if (displayNum > 60)
             {
                 // Above 60 seconds the second argument becomes the title.
-                string title = args.Length >= 2 ? args[1] : "提示信息";
-                strTitle = title;
-                Message.Text = "本机将在" + MyFormat(displayNum) + "后关闭!";
+                strTitle = args.Length >= 2 ? args[1] : "提示信息";
+                Message.Text = "本机将在" + FormatSeconds(displayNum) + "后关闭!";
 
                 // 设置显示时间
                 InitializeTimer(TimerDelayDisplay);
@@ -55,9 +53,8 @@ namespace StrMessage
             else if (displayNum > 10)
             {
                 // For 11 to 60 seconds a save warning is added.
-                string title = args.Length >= 2 ? args[1] : "提示信息";
-                strTitle = title;
-                Message.Text = "本机将在" + MyFormat(displayNum) + "后关闭!\r\n强制关机！尽快保存，未保存的数据将丢失！";
+                strTitle = args.Length >= 2 ? args[1] : "提示信息";
+                Message.Text = "本机将在" + FormatSeconds(displayNum) + "后关闭!\r\n强制关机！尽快保存，未保存的数据将丢失！";
 
                 // 设置显示时间
                 InitializeTimer(TimerDelayDisplay);
@@ -82,25 +79,25 @@ namespace StrMessage
         /// 时间格式化显示
         /// 02小时03分05秒
         /// </summary>
-        public static string MyFormat(int tim)
+        public static string FormatSeconds(int seconds)
         {
             // Hours do not wrap at a day: 3725 gives 01小时02分05秒 and 90000 gives 25小时00分00秒.
-            return (tim / 3600).ToString("00") + "小时" + (tim % 3600 / 60).ToString("00") + "分" + (tim % 60).ToString("00") + "秒";
+            return (seconds / 3600).ToString("00") + "小时" + (seconds % 3600 / 60).ToString("00") + "分" + (seconds % 60).ToString("00") + "秒";
         }
 
         /// <summary>
         /// 初始化定时器
         /// </summary>
-        private void InitializeTimer(int tim)
+        private void InitializeTimer(int seconds)
         {
             // 创建定时器（1000毫秒 = 1秒）
             closeTimer = new Timer();
 
             // Zero selects the red countdown mode, reached only when displayNum is 1 to 10; that
             // branch sets the title directly and never calls DisplayTitle.
-            if (tim==0)
+            if (seconds==0)
             {
-                displayTime = tim;
+                displayTime = seconds;
                 this.Text = "警告";
                 Message.Text = "关机倒计时:>> " + displayNum.ToString() + " <<秒";
                 Message.Font = new Font("微软雅黑", 24, FontStyle.Bold);
@@ -109,7 +106,7 @@ namespace StrMessage
             }
             else
             {
-                displayTime = tim;
+                displayTime = seconds;
                 DisplayTitle();
                 closeTimer.Tick += CloseTimer_Tick;
             }
