@@ -1,5 +1,6 @@
 using Solvodex;
 using Zalrovo.LibZalrovo;
+using Zalrovo.Workdata;
 using System;
 using System.Diagnostics;
 
@@ -25,7 +26,7 @@ namespace Service
             }
 
             // Frames whose second byte is 0xF0 are service commands; they never reach the GUI.
-            if (dat[0] < 254 && dat[1] == 0xF0)
+            if (dat[0] < 254 && dat[1] == Comm.MaService)
             {
                 int comm = dat.CommS();
 
@@ -35,7 +36,7 @@ namespace Service
                     return;
                 }
 
-                if (comm == 0xEA)
+                if (comm == Comm.MaStaticReport)
                 {
                     // The copy drops the first byte and its new first byte is reset to the
                     // remaining length, matching the layout RevTimerData expects.
@@ -55,7 +56,7 @@ namespace Service
         public void RevGUI(byte[] dat)
         {
             // Anything that is not a service command passes straight through to the device.
-            if (dat == null || dat[0] >= 254 || dat[1] != 0xF0)
+            if (dat == null || dat[0] >= 254 || dat[1] != Comm.MaService)
             {
                 // Unlike the other events, this one is invoked without a null check, so a handler
                 // must be attached first.
@@ -79,7 +80,7 @@ namespace Service
 
             byte comm = dat[3];
 
-            if (comm == 0xF0)
+            if (comm == Comm.PtsStart)
             {
                 if (!Kyf.Save(dat))
                 {
@@ -90,8 +91,8 @@ namespace Service
                 return;
             }
 
-            // 0xF8 removes the saved timer and is then forwarded like any other command.
-            if (comm == 0xF8)
+            // PtsStop removes the saved timer and is then forwarded like any other command.
+            if (comm == Comm.PtsStop)
             {
                 Kyf.Deleted();
             }
@@ -115,7 +116,7 @@ namespace Service
         public void SendUSBClientSta()
         {
             byte sta = (byte)(pipeClientSta ? 1 : 0);
-            byte[] dat = { 3, 0xF0, 0xF2, sta };
+            byte[] dat = { 3, Comm.MaService, 0xF2, sta };
             OnSendUSB?.Invoke(dat);
         }
 
@@ -132,7 +133,7 @@ namespace Service
 
         private void SetShutdown(int timeNum)
         {
-            OnShutdown?.Invoke(0xF0, timeNum);
+            OnShutdown?.Invoke(Comm.PtsStart, timeNum);
         }
 
         private void SetShutdown(byte comm)
@@ -147,12 +148,12 @@ namespace Service
                 int nowTime = GetCurrTimeSecond();
                 switch (TimerNode.type)
                 {
-                    case 0x22:
+                    case Comm.PmtDelayPCClose:
                         // If the current time falls outside the saved countdown window, the
                         // remaining countdown is reset to 30 seconds.
                         if (nowTime < TimerNode.timeSave || nowTime > TimerNode.timeSave + TimerNode.timeStart)
                         {
-                            TimerNode.timeStart = 30;
+                            TimerNode.timeStart = Kyf.MinShutdownTime;
                         }
                         else
                         {
@@ -161,20 +162,20 @@ namespace Service
                         }
                         SetShutdown(TimerNode.timeStart);
                         break;
-                    case 0x32:
+                    case Comm.PmtTimePCClose:
                         // Can be negative once the target time of day has passed.
                         SetShutdown(TimerNode.timeStart - nowTime);
                         break;
-                    case 0x42:
+                    case Comm.PmtTimePCUse:
                         int sec;
                         if (nowTime < TimerNode.timeStart || nowTime > TimerNode.timeEnd)
                         {
-                            sec = 30;
+                            sec = Kyf.MinShutdownTime;
                         }
                         else
                         {
                             // Inside the window the delay is never below 30 seconds.
-                            sec = Math.Max(TimerNode.timeEnd - nowTime, 30);
+                            sec = Math.Max(TimerNode.timeEnd - nowTime, Kyf.MinShutdownTime);
                         }
                         SetShutdown(sec);
                         break;

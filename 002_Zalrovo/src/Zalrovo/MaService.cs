@@ -1,4 +1,5 @@
 using Zalrovo.LibZalrovo;
+using Zalrovo.Workdata;
 using System;
 using System.Collections.Concurrent;
 using System.ServiceProcess;
@@ -36,7 +37,7 @@ namespace Zalrovo
                 return;
             }
             byte type = dat[1];
-            if (type == 234) {
+            if (type == Comm.MaStaticReport) {
                 RevTimerData(dat);
             }
         }
@@ -49,16 +50,16 @@ namespace Zalrovo
                 return;
             }
             byte comm = dat[3];
-            // Command 240 stores the timer and, only if the save succeeds, re-arms the countdown.
-            // Any other command, including 248 after its record is deleted, goes straight to the
+            // Command PtsStart stores the timer and, only if the save succeeds, re-arms the countdown.
+            // Any other command, including PtsStop after its record is deleted, goes straight to the
             // shutdown callback with value 0.
-            if (comm == 240) {
+            if (comm == Comm.PtsStart) {
                 if (Kyf.Save(dat)) {
                     ProcessTimeData();
                 }
                 return;
             }
-            if (comm == 248) {
+            if (comm == Comm.PtsStop) {
                 Kyf.Deleted();
             }
             SetShutdown(comm);
@@ -82,7 +83,7 @@ namespace Zalrovo
         /// </summary>
         /// <param name="timeNum">定时时间</param>
         private void SetShutdown(int timeNum) {
-            OnShutdown?.Invoke(240, timeNum);
+            OnShutdown?.Invoke(Comm.PtsStart, timeNum);
         }
 
         /// <summary>
@@ -101,12 +102,12 @@ namespace Zalrovo
                 int curTime = GetCurrTimeSecond();
 
                 switch (TimerNode.type) {
-                    case 0x22:// 倒计时关机 
+                    case Comm.PmtDelayPCClose:// 倒计时关机 
                         // A saved point in the future, or a countdown that has already expired, is
                         // reset to 30 seconds so that the shutdown is never immediate.
                         if (curTime < TimerNode.timeSave
                         || curTime > TimerNode.timeSave + TimerNode.timeStart) {
-                            TimerNode.timeStart = 30;
+                            TimerNode.timeStart = Kyf.MinShutdownTime;
                         }
                         else {
                             // The elapsed time is subtracted from the remaining time. Saved at 1000
@@ -116,24 +117,24 @@ namespace Zalrovo
                         SetShutdown(TimerNode.timeStart);
                         break;
 
-                    case 0x32:// 定时关机
+                    case Comm.PmtTimePCClose:// 定时关机
                         // Seconds until the target time today. A target that has already passed
                         // gives a negative value.
                         SetShutdown(TimerNode.timeStart - curTime);
 
                         break;
 
-                    case 0x42:// 重启时间区间
+                    case Comm.PmtTimePCUse:// 重启时间区间
 
                         int sendData;
                         if (curTime < TimerNode.timeStart
                             || curTime > TimerNode.timeEnd) {
-                            sendData = 30;
+                            sendData = Kyf.MinShutdownTime;
                         }
                         else {
                             // Inside the window the countdown runs to the end of the window, with
                             // at least 30 seconds; outside the window it is 30.
-                            sendData = Math.Max(TimerNode.timeEnd - curTime, 30);
+                            sendData = Math.Max(TimerNode.timeEnd - curTime, Kyf.MinShutdownTime);
                         }
                         SetShutdown(sendData);
                         break;

@@ -176,7 +176,7 @@ namespace Zalrovo
             else
             {
                 //conset state
-                UsbSendTimerSta(0xF8, tNum);
+                UsbSendTimerSta(Comm.PtsStop, tNum);
 
                 //show message
                 ProgramRun.StartMessage("本机自动关机功能关闭!");
@@ -212,8 +212,8 @@ namespace Zalrovo
             switch (comm)
             {
                 //新指令
-                case 0xF0:
-                    value = Math.Max(value,30);
+                case Comm.PtsStart:
+                    value = Math.Max(value, Kyf.MinShutdownTime);
                     _shutdownMonitor.Start(value);
                     RetTimeStart(value);
                     break;
@@ -221,7 +221,7 @@ namespace Zalrovo
                 case 0xF2: //开始
                     _shutdownMonitor.PlayPause();
                     break;
-                case 0xF8: //停止
+                case Comm.PtsStop: //停止
                     _shutdownMonitor.Stop();
                     break;
             }
@@ -256,7 +256,7 @@ namespace Zalrovo
         {
             try
             {
-                if (_isScreen == true)
+                if (_isScreen)
                 {
                     //检查防止不正常插入
                     ProgramRun.StartScreenLocker();
@@ -268,7 +268,7 @@ namespace Zalrovo
                 {
                     _stateDataReceived = false;
                     System.Threading.Thread.Sleep(100);
-                    Kyu.Send(0xF6, 0xFC);  //发送查询指令
+                    Kyu.Send(Comm.MaEncrypt, Comm.SeWorkState);  //发送查询指令
                     Log.W("USB已连接,查询指令发送...");
                     StartQueryRetry();
                 }
@@ -294,7 +294,7 @@ namespace Zalrovo
                 {
                     System.Threading.Thread.Sleep(QueryRetryIntervalMs);
                     if (_stateDataReceived) return;
-                    Kyu.Send(0xF6, 0xFC);
+                    Kyu.Send(Comm.MaEncrypt, Comm.SeWorkState);
                 }
                 if (!_stateDataReceived)
                     Log.Write($"查询指令重发{QueryRetryMaxTimes}次仍无设定数据应答,停止重试(等下次USB连接事件)", EventLogEntryType.Warning);
@@ -320,10 +320,10 @@ namespace Zalrovo
 
                 switch (rDat[1])
                 {
-                    case 0xF6: //加密块
+                    case Comm.MaEncrypt: //加密块
                         RevEncrypt(rDat);
                         break;
-                    case 0xF8: //管理块
+                    case Comm.MaSysCon: //管理块
                         RevSysCon(rDat);
                         break;
                     default: //菜单
@@ -344,11 +344,11 @@ namespace Zalrovo
         {
             switch (rDat[2])
             {
-                case 0xC1:
-                case 0xC2:
-                case 0xF2:
-                case 0xF4:
-                case 0xFC: //不加密模式
+                case Comm.SeEmpowerPC:
+                case Comm.SeDelEncrypt:
+                case Comm.SeKeySave:
+                case Comm.SeEncrypt:
+                case Comm.SeWorkState: //不加密模式
 
                     _stateDataReceived = true;
                     //显示模式选项内容
@@ -367,10 +367,10 @@ namespace Zalrovo
                             if (strDat.Length <= 61)
                             {
                                 //发送主机名称获取密码
-                                Kyu.Send(0xF8, 0xD4, Ksb.UTF8X(strName));
+                                Kyu.Send(Comm.MaSysCon, 0xD4, strDat);
                             }
                         }
-                    };
+                    }
 
                     break;
                 case 0xC3: //锁定
@@ -401,7 +401,7 @@ namespace Zalrovo
                 case 0xD4:   //设置密码
                     string strRDat = Ksb.UTF8X(rDat,3);  //密码转换成 UTF8。
                     strRDat = strRDat.Trim('\0', '\r', '\n');
-                    Log.W("接收的密码[" + strRDat.Length.ToString() + "字节]");
+                    Log.W("接收的密码[" + strRDat.Length + "字节]");
                     UsbKeyUnlock.SubmitPasswordForLogin(strRDat);
                     break;
             }
@@ -433,7 +433,8 @@ namespace Zalrovo
         // 演示主动发送功能
         private void DemoActiveSending()
         {
-            Log.Write("演示主动发送线程已启动", EventLogEntryType.Information);           while (_isRunning)
+            Log.Write("演示主动发送线程已启动", EventLogEntryType.Information);
+            while (_isRunning)
             {
                 // 采用查询发送,而不是自动发送 
             }

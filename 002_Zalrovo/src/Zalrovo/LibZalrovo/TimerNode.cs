@@ -1,5 +1,6 @@
 using LibZalrovo;
 using System;
+using Zalrovo.Workdata;
 
 namespace Zalrovo.LibZalrovo
 {
@@ -24,12 +25,12 @@ namespace Zalrovo.LibZalrovo
         public const byte nPara4 = 0x06;
         public const byte nPara8 = 10;
 
-        private const int MSG = 2;
-        private const int NIL = 15;
-        private const int LCKDELY = 18;
-        private const int SHUTDOWN = 34;
-        private const int TMSHUTDN = 50;
-        private const int TMEND = 66;
+        private const int MUSIC = Comm.PmtDelayMusic;
+        private const int NIL = Comm.PmNone;
+        private const int LOCKDELAY = Comm.PmtDelayLockScreen;
+        private const int SHUTDOWN = Comm.PmtDelayPCClose;
+        private const int TIMESHUTDOWN = Comm.PmtTimePCClose;
+        private const int USEPERIOD = Comm.PmtTimePCUse;
 
         /// <summary>
         /// 清空授时数据处理单元 -> 创建 11 字节结构并初始化
@@ -39,9 +40,9 @@ namespace Zalrovo.LibZalrovo
             // A fresh 11-byte frame with the status byte at index 3. Type NIL makes Get and
             // Display report no task.
             rDat = new byte[11];
-            rDat[1] = 0xEA;
+            rDat[1] = Comm.MaStaticReport;
             rDat[2] = 0x00;
-            rDat[3] = 0xF8;                 // 状态标志位起始
+            rDat[3] = Comm.PtsStop;         // 状态标志位起始
             type = NIL;
             timeStart = 0x00;
             timeEnd = 0x00;
@@ -76,7 +77,7 @@ namespace Zalrovo.LibZalrovo
             if (type == NIL)
                 return RetNull();
 
-            if (type == TMEND)
+            if (type == USEPERIOD)
             {
                 // 如果未设置 TimeZero 端 直接返回空帧
                 if ((timeEnd == 0x00) || (timeStart >= timeEnd))
@@ -132,7 +133,7 @@ namespace Zalrovo.LibZalrovo
                 rDat[0] = 11;
             }
 
-            SetSta(sta: 0xF0);
+            SetSta(sta: Comm.PtsStart);
             type = Ksb.U8(sDat, (int)KsBuff.iType);
             // Length 15 carries a start and an end, 9 a two-byte start, and 11 a four-byte start.
             // Any other length resets everything and returns false, even though type was already
@@ -144,12 +145,12 @@ namespace Zalrovo.LibZalrovo
             }
             else if (slen == 9)
             {
-                timeStart = Ksb.U16(sDat, (int)(KsBuff.iPara));
+                timeStart = Ksb.U16(sDat, (int)KsBuff.iPara);
                 timeEnd = 0;
             }
             else if (slen == 11)
             {
-                timeStart = Ksb.S32(sDat, (int)(KsBuff.iPara));
+                timeStart = Ksb.S32(sDat, (int)KsBuff.iPara);
                 timeEnd = 0;
             }
             else
@@ -179,7 +180,7 @@ namespace Zalrovo.LibZalrovo
         {
             if (type == NIL) return "";
             // A usage period is shown only when its start is earlier than its end.
-            if (type == TMEND)
+            if (type == USEPERIOD)
             {
                 if (type == 0x00) return "";
                 if (timeStart >= timeEnd) return "";
@@ -268,17 +269,17 @@ namespace Zalrovo.LibZalrovo
         {
             switch (mTy)
             {
-                case MSG:
+                case MUSIC:
                     return "音乐提醒";
-                // SHUTDOWN and TMSHUTDN show the same text. NIL and unknown types fall through to
+                // SHUTDOWN and TIMESHUTDOWN show the same text. NIL and unknown types fall through to
                 // the error text.
                 case SHUTDOWN:
                     return "定时关机";
-                case LCKDELY:
+                case LOCKDELAY:
                     return "延时锁屏";
-                case TMSHUTDN:
+                case TIMESHUTDOWN:
                     return "定时关机";
-                case TMEND:
+                case USEPERIOD:
                     return "使用时段";
                 default:
                     return "参数错误!";
