@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
+using Zalrovo.LibZalrovo;
 
 namespace UsbKey
 {
@@ -46,7 +47,7 @@ namespace UsbKey
                     *(long*)(p + OffSeq) = *(long*)(p + OffSeq) + 1;
                 }
             }
-            Zalrovo.LibZalrovo.Log.Write($"[UsbKeyIpc] 已发布解锁状态: {decision}", EventLogEntryType.Information);
+            Log.Write($"[UsbKeyIpc] 已发布解锁状态: {decision}", EventLogEntryType.Information);
             Signal();
             return true;
         }

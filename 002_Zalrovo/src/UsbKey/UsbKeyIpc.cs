@@ -105,9 +105,9 @@ namespace UsbKey
                 {
                     _hEvent = e;
                     SetEvent(e);
-                    Zalrovo.LibZalrovo.Log.Write("[UsbKeyIpc] 已发出Signal事件(唤醒CP)", EventLogEntryType.Information);
+                    Log.Write("[UsbKeyIpc] 已发出Signal事件(唤醒CP)", EventLogEntryType.Information);
                 }
-                else Zalrovo.LibZalrovo.Log.Write($"[UsbKeyIpc] 创建Signal事件失败, Win32错误码: {Marshal.GetLastWin32Error()}", EventLogEntryType.Warning);
+                else Log.Write($"[UsbKeyIpc] 创建Signal事件失败, Win32错误码: {Marshal.GetLastWin32Error()}", EventLogEntryType.Warning);
             }
         }
 
@@ -150,23 +150,23 @@ namespace UsbKey
                 {
                     // Handle -1 makes the section backed by the page file instead of a file on
                     // disk. 0x04 is PAGE_READWRITE.
-                    _hMap = CreateFileMappingW(new IntPtr(-1), sa, 0x04, 0, (uint)StateSize, MapName);
+                    _hMap = CreateFileMappingW(new IntPtr(-1), sa, 0x04, 0, StateSize, MapName);
                     if (_hMap == IntPtr.Zero)
                     {
-                        Zalrovo.LibZalrovo.Log.Write($"[UsbKeyIpc] 创建共享内存失败, Win32错误码: {Marshal.GetLastWin32Error()}", EventLogEntryType.Error);
+                        Log.Write($"[UsbKeyIpc] 创建共享内存失败, Win32错误码: {Marshal.GetLastWin32Error()}", EventLogEntryType.Error);
                         return false;
                     }
-                    Zalrovo.LibZalrovo.Log.Write("[UsbKeyIpc] 共享内存不存在,已新建并初始化(本进程是创建者)", EventLogEntryType.Information);
+                    Log.Write("[UsbKeyIpc] 共享内存不存在,已新建并初始化(本进程是创建者)", EventLogEntryType.Information);
                 }
                 else
                 {
-                    Zalrovo.LibZalrovo.Log.Write("[UsbKeyIpc] 打开了已存在的共享内存", EventLogEntryType.Information);
+                    Log.Write("[UsbKeyIpc] 打开了已存在的共享内存", EventLogEntryType.Information);
                 }
 
                 _view = MapViewOfFile(_hMap, 0x0006, 0, 0, (UIntPtr)StateSize);
                 if (_view == IntPtr.Zero)
                 {
-                    Zalrovo.LibZalrovo.Log.Write($"[UsbKeyIpc] 映射视图失败, Win32错误码: {Marshal.GetLastWin32Error()}", EventLogEntryType.Error);
+                    Log.Write($"[UsbKeyIpc] 映射视图失败, Win32错误码: {Marshal.GetLastWin32Error()}", EventLogEntryType.Error);
                     CloseHandle(_hMap);
                     _hMap = IntPtr.Zero;
                     return false;

@@ -326,9 +326,9 @@ namespace Zalrovo.LibZalrovo
         /// 启动程序(创建与当前用户名相同权限的进程)
         /// </summary>
         /// <param name="fName">目标程序名</param>
-        /// <param name="str1">调试窗口</param>
-        /// <param name="str2">文本消息</param>
-        public static void StartPara(string fName, string str1, string str2)
+        /// <param name="number">数字参数</param>
+        /// <param name="text">文本消息</param>
+        public static void StartPara(string fName, string number, string text)
         {
             IntPtr userToken = IntPtr.Zero;
             PROCESS_INFORMATION pi = new PROCESS_INFORMATION();
@@ -347,19 +347,18 @@ namespace Zalrovo.LibZalrovo
 
                 // 构建命令行
                 var arguments = new System.Collections.Generic.List<string>();
-                string processedPath = WrapPathOrParam(fullPath);
-                arguments.Add(processedPath);
+                arguments.Add(WrapPathOrParam(fullPath));
 
-                // A blank str1 is dropped rather than kept as an empty slot, so str2 then becomes
+                // A blank number is dropped rather than kept as an empty slot, so text then becomes
                 // the first argument the program sees.
-                if (!string.IsNullOrWhiteSpace(str1))
+                if (!string.IsNullOrWhiteSpace(number))
                 {
-                    arguments.Add(WrapPathOrParam(str1));
+                    arguments.Add(WrapPathOrParam(number));
                 }
 
-                if (!string.IsNullOrWhiteSpace(str2))
+                if (!string.IsNullOrWhiteSpace(text))
                 {
-                    arguments.Add(WrapPathOrParam(str2));
+                    arguments.Add(WrapPathOrParam(text));
                 }
 
                 // With a null application name, Windows takes the executable from the first token
@@ -449,7 +448,6 @@ namespace Zalrovo.LibZalrovo
                     pi.hThread = IntPtr.Zero; 
                 }
             }
-            return;
         }
         #endregion
 

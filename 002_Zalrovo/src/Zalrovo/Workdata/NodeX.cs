@@ -9,17 +9,17 @@ namespace Zalrovo.Workdata
         byte[] rDat;
         int start;
         readonly int max;
-        public NodeX(int _max)
+        public NodeX(int size)
         {
             // One extra byte for the header, two when the buffer would reach 128 bytes. For
             // example, 10 gives a 11-byte buffer, 127 gives 129 and 200 gives 202.
-            if(_max >= 127)
+            if(size >= 127)
             {
-                max = _max + 2;
+                max = size + 2;
             }
             else
             {
-                max = _max + 1;
+                max = size + 1;
             }
         }
         public void DataPush()

@@ -105,7 +105,7 @@ namespace Zalrovo.Workdata
                     int structSize = Marshal.SizeOf(typeof(WTS_SESSION_INFOW));
                     StringBuilder enumInfo = new StringBuilder();
                     bool anyUser = false;
-                    for (int i = 0; i < (uint)count; i++)
+                    for (int i = 0; i < count; i++)
                     {
                         // The address is computed through ToInt64 so it works in both 32-bit and
                         // 64-bit processes.

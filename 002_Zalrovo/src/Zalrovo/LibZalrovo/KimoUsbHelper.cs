@@ -82,7 +82,7 @@ namespace Zalrovo.LibZalrovo
 
 	public static class Kyf
 	{
-		public const int MinShudownTime = 30;
+		public const int MinShutdownTime = 30;
 
 		static int GetCurrTimeSecond()
 		{
@@ -217,7 +217,7 @@ namespace Zalrovo.LibZalrovo
 		// 连接管理线程相关
 		private static System.Threading.CancellationTokenSource _connectionCts;
 		private static System.Threading.Tasks.Task _connectionTask;
-		private static readonly KyUsb_HID oSp; // USB接口
+		private static readonly KyUsb_HID usbHid; // USB接口
 
 		public struct HidDevice
 		{
@@ -225,7 +225,7 @@ namespace Zalrovo.LibZalrovo
 			public ushort pID;
 			public string serial;
 		}
-		private static HidDevice lowHidDevice;//设备信息
+		private static HidDevice targetDevice;//设备信息
 
 		// 接收数据队列 - 用于将数据从USB线程传递到UI线程
 		private static System.Collections.Concurrent.BlockingCollection<byte[]> _revQueue = new System.Collections.Concurrent.BlockingCollection<byte[]>();
@@ -331,13 +331,13 @@ namespace Zalrovo.LibZalrovo
 		// 发送短消息（供队列内部调用）
 		public static bool SendDirect(byte[] byData)
 		{
-			bool IsConnected;
-			lock (_connectionLock) { IsConnected = bConnected; }
-			if (byData != null && IsConnected && oSp != null)
+			bool isConnected;
+			lock (_connectionLock) { isConnected = bConnected; }
+			if (byData != null && isConnected && usbHid != null)
 			{
 				// Report ID 0 is followed by the payload. Any nonzero result is treated as a lost
 				// device and marks the connection down.
-				if (oSp.Write(new Report(0x00, byData)) != 0)
+				if (usbHid.Write(new Report(0x00, byData)) != 0)
 				{
 					RaiseEventConnectedState(false);
 					return false;
@@ -512,18 +512,18 @@ namespace Zalrovo.LibZalrovo
 
 		static Kyu()
 		{
-			oSp = new KyUsb_HID();
-			oSp.DataReceived += HidDataReceived;
-			oSp.DeviceRemoved += HidDeviceRemoved;
+			usbHid = new KyUsb_HID();
+			usbHid.DataReceived += HidDataReceived;
+			usbHid.DeviceRemoved += HidDeviceRemoved;
 			_connectionCts = new System.Threading.CancellationTokenSource();
 			UTimerInit();
 		}
 
 		public static void Init(ushort VID, ushort PID, ushort usagePage, ushort usage)
 		{
-			lowHidDevice.vID = VID;
-			lowHidDevice.pID = PID;
-			oSp.SetTargetInterface(usagePage, usage);
+			targetDevice.vID = VID;
+			targetDevice.pID = PID;
+			usbHid.SetTargetInterface(usagePage, usage);
 			AutoConnect();
 		}
 
@@ -551,13 +551,13 @@ namespace Zalrovo.LibZalrovo
 			Init(VID, PID, usagePage, usage);
 		}
 
-		public static void Init(System.Threading.SynchronizationContext contex, UsbInterface face)
+		public static void Init(System.Threading.SynchronizationContext context, UsbInterface face)
 		{
-			_syncContext = contex;//保存UI上下文，用于线程同步
+			_syncContext = context;//保存UI上下文，用于线程同步
 			Init(0x5131, 0x2007, face);
 		}
 
-		public static void HidDataReceived(System.Byte[] e)
+		public static void HidDataReceived(byte[] e)
 		{
 			try
 			{
@@ -574,15 +574,15 @@ namespace Zalrovo.LibZalrovo
 		static void HidDeviceRemoved(object sender, EventArgs e)
 		{
 			RaiseEventConnectedState(false);
-			oSp?.CloseDevice();
+			usbHid?.CloseDevice();
 		}
 
 		public static bool Connect(HidDevice hidDevice)
 		{
-			if (oSp == null)
+			if (usbHid == null)
 				return false;
 			String para = hidDevice.serial ?? "";
-			if (oSp.OpenDevice(hidDevice.vID, hidDevice.pID, para) == 0)
+			if (usbHid.OpenDevice(hidDevice.vID, hidDevice.pID, para) == 0)
 			{
 				RaiseEventConnectedState(true);
 				return true;
@@ -599,7 +599,7 @@ namespace Zalrovo.LibZalrovo
 		public static void AutoConnect()
 		{
 			// An empty serial lets the device be matched by VID and PID alone.
-			lowHidDevice.serial = "";
+			targetDevice.serial = "";
 			// 如果已有连接线程在运行，先停止
 			StopAutoConnect();
 
@@ -653,7 +653,7 @@ namespace Zalrovo.LibZalrovo
 			// The flag is cleared first so that senders stop, and the pause gives in-flight writes
 			// time to finish before the handle closes.
 			System.Threading.Thread.Sleep(200);
-			oSp?.CloseDevice();
+			usbHid?.CloseDevice();
 		}
 		
 		/// <summary>
@@ -673,11 +673,11 @@ namespace Zalrovo.LibZalrovo
 				DisConnect();
 
 				// 清理USB资源
-				if (oSp != null)
+				if (usbHid != null)
 				{
-					oSp.DataReceived -= HidDataReceived;
-					oSp.DeviceRemoved -= HidDeviceRemoved;
-					oSp.Dispose();
+					usbHid.DataReceived -= HidDataReceived;
+					usbHid.DeviceRemoved -= HidDeviceRemoved;
+					usbHid.Dispose();
 				}
 				
 				// 清理定时器
@@ -703,7 +703,7 @@ namespace Zalrovo.LibZalrovo
 
 					if (needReconnect)
 					{
-						Connect(lowHidDevice);
+						Connect(targetDevice);
 					}
 					
 					// 等待约1.5秒或直到取消
@@ -726,27 +726,27 @@ namespace Zalrovo.LibZalrovo
 		/// 线程安全：使用锁保护字节数组操作
 		/// 支持自动切分长消息（超过64字节）
 		/// </summary>
-		/// <param name="_data">要发送的数据</param>
+		/// <param name="data">要发送的数据</param>
 		/// <returns>是否发送成功</returns>
-		public static bool Send(byte[] _data)
+		public static bool Send(byte[] data)
 		{
-			if (_data == null)
+			if (data == null)
 				return false;
 
 			//输出要发送的数据到调试窗口
-			_data.DisplaySend();
+			data.DisplaySend();
 
 			// Frame is a zero byte, then the total length including these two bytes, then the
 			// data. The length byte wraps when the data exceeds 253 bytes.
-			byte[] d = new byte[_data.Length + 2];
-			d[0] = (byte)0;
+			byte[] d = new byte[data.Length + 2];
+			d[0] = 0;
 			d[1] = (byte)d.Length;
-			Array.Copy(_data, 0, d, 2, _data.Length);
+			Array.Copy(data, 0, d, 2, data.Length);
 
-			bool IsConnected;
-			lock (_connectionLock) { IsConnected = bConnected; }
+			bool isConnected;
+			lock (_connectionLock) { isConnected = bConnected; }
 
-			if (!IsConnected || oSp == null)
+			if (!isConnected || usbHid == null)
 				return false;
 
 			// 检查是否需要切分
@@ -812,11 +812,11 @@ namespace Zalrovo.LibZalrovo
 		public static void UTimerInit()
 		{
 			uTimer = new System.Timers.Timer();
-			uTimer.Elapsed += new System.Timers.ElapsedEventHandler(TimeReportOut);
+			uTimer.Elapsed += TimeReportOut;
 			uTimer.Stop();
 		}
 
-		public static void UTimerRest()
+		public static void UTimerReset()
 		{
 			if (uTimer != null)
 			{
