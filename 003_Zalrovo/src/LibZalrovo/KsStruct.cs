@@ -32,15 +32,15 @@ namespace LibZalrovo
             }
         }
         //字节数组转结构体
-        public static Object Bytes(Byte[] bytes, Type strcutType)
+        public static object Bytes(byte[] bytes, Type structType)
         {
-            int size = Marshal.SizeOf(strcutType); ;
+            int size = Marshal.SizeOf(structType);
             IntPtr structPtr = Marshal.AllocHGlobal(size);
             try
             {
                 // bytes must hold at least SizeOf(strcutType) bytes, or Copy throws.
                 Marshal.Copy(bytes, 0, structPtr, size);
-                return Marshal.PtrToStructure(structPtr, strcutType);
+                return Marshal.PtrToStructure(structPtr, structType);
             }
             finally
             {

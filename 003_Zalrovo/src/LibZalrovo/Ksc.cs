@@ -11,28 +11,28 @@ namespace LibZalrovo
         static readonly string BuildCountFile = "buildcount.config";
 
         /// <summary>
-        /// Returns tmpLenght random bytes where no byte equals the one before it. The first byte is
-        /// never 0, because Pre starts at 0.
+        /// Returns length random bytes where no byte equals the one before it. The first byte is
+        /// never 0, because previous starts at 0.
         /// </summary>
-        public static byte[] Random(int tmpLenght)
+        public static byte[] Random(int length)
         {
-            byte[] Tmp = new byte[tmpLenght];
-            byte Pre = 0;
-            byte Tmp2;
+            byte[] bytes = new byte[length];
+            byte previous = 0;
+            byte next;
 
-            System.Random KsRand = new System.Random();
+            System.Random random = new System.Random();
             int i = 0;
-            while (i < tmpLenght)
+            while (i < length)
             {
                 do
                 {
-                    Tmp2 = (byte)KsRand.Next();
-                } while (Pre == Tmp2);
-                Pre = Tmp2;
-                Tmp[i] = Pre;
+                    next = (byte)random.Next();
+                } while (previous == next);
+                previous = next;
+                bytes[i] = previous;
                 i++;
             }
-            return Tmp;
+            return bytes;
         }
 
         public static string DateString(int bDate)
@@ -178,7 +178,7 @@ namespace LibZalrovo
             var tickCount = Environment.TickCount;
             do
             {
-            } while (Math.Abs(Environment.TickCount - tickCount) < milliSecond); ;
+            } while (Math.Abs(Environment.TickCount - tickCount) < milliSecond);
         }
         #endregion
         #region 获取日期

@@ -113,13 +113,13 @@ namespace Zalrovo
 			// Item 0 is the "click to select" prompt (and -1 no item), so group names start at index 1 and map to
 			// GetGroupName(SelectedIndex - 1).
 			if (CmbSelect.SelectedIndex <= 0) { return; }
-			string imate = mate.GetGroupName(CmbSelect.SelectedIndex - 1) ?? "";
+			string group = mate.GetGroupName(CmbSelect.SelectedIndex - 1) ?? "";
 			// Add returns -1 when nothing was added; the display and tips are then left as they
 			// were.
-			sel.Line = mate.Add(imate, LabName.Text);
+			sel.Line = mate.Add(group, LabName.Text);
 			if (sel.Line != -1)
 			{
-				DispLayTips(mate.GetSoft(sel.Line));
+				DisplayTips(mate.GetSoft(sel.Line));
 				DisplayMateName();
 				RichDisp.SetBackColor(sel.Line, default);
 			}
@@ -165,12 +165,12 @@ namespace Zalrovo
 			RichDisp.SetBackColor(sel, default);
 		}
 
-		private void DispLayTips(string str)
+		private void DisplayTips(string str)
 		{
 			// 为了实现线程安全调用UI
 			if (InvokeRequired)
 			{
-				Invoke(new Action<string>(DispLayTips), new object[] { str });
+				Invoke(new Action<string>(DisplayTips), new object[] { str });
 				return;
 			}
 			Tips.Text = str;
@@ -184,15 +184,15 @@ namespace Zalrovo
 				mate.currID = sel.Line;
 				if (sel.IsDisable)
 				{
-					DispLayTips(ML.GetText("Mate_NoSelect", "未选中任何行!"));
+					DisplayTips(ML.GetText("Mate_NoSelect", "未选中任何行!"));
 					return;
 				}
 				if (sel.Line >= 0)
 				{
-					DispLayTips(ML.GetText("Mate_RowSel", "当前选中行:") + sel.Line.ToString());
+					DisplayTips(ML.GetText("Mate_RowSel", "当前选中行:") + sel.Line);
 					return;
 				}
-				DispLayTips(string.Format(ML.GetText("Mate_RowSelRange", "当前选中行:开始{0}-结束{1};"), sel.Start, sel.Stop));
+				DisplayTips(string.Format(ML.GetText("Mate_RowSelRange", "当前选中行:开始{0}-结束{1};"), sel.Start, sel.Stop));
 			},
 			flag =>
 			{
@@ -214,7 +214,7 @@ namespace Zalrovo
 		{
 			MuDelece.Enabled = sel.IsSelect;
 			// Moving a line needs a line selection, while deleting also accepts a range.
-			MuCmb.Enabled = !(sel.Line == -1);
+			MuCmb.Enabled = sel.Line != -1;
 		}
 
 		// 菜单-删除行
@@ -225,7 +225,7 @@ namespace Zalrovo
 			mate.RemoveRange(sel);
 			DisplayMateName();
 			KySound.Beep();
-			DispLayTips(ML.GetText("Mate_Deleted", "已删除选中行!"));
+			DisplayTips(ML.GetText("Mate_Deleted", "已删除选中行!"));
 			sel.SetDisable();
 		}
 
@@ -238,7 +238,7 @@ namespace Zalrovo
 			sel.SetDisable();
 			DisplayMateName();
 			KySound.Beep();
-			DispLayTips(ML.GetText("Mate_Rebacked", "数据已复原!"));
+			DisplayTips(ML.GetText("Mate_Rebacked", "数据已复原!"));
 		}
 
 		// 菜单-检查
@@ -260,11 +260,11 @@ namespace Zalrovo
 			if (count > 0)
 			{
 				KySound.Ng();
-				DispLayTips(string.Format(ML.GetText("Mate_CheckNg", "确认失败,存在{0}行数据错误!"), count));
+				DisplayTips(string.Format(ML.GetText("Mate_CheckNg", "确认失败,存在{0}行数据错误!"), count));
 				return;
 			}
 			KySound.Ok();
-			DispLayTips(ML.GetText("Mate_CheckOk", "确认成功!数据无错误!"));
+			DisplayTips(ML.GetText("Mate_CheckOk", "确认成功!数据无错误!"));
 		}
 
 		// 菜单-更改归属
@@ -281,7 +281,7 @@ namespace Zalrovo
 			sel.Line = mate.AddGroup(sel.Line, group);
 			if (sel.Line != -1)
 			{
-				DispLayTips(mate.GetSoft(sel.Line));
+				DisplayTips(mate.GetSoft(sel.Line));
 				DisplayMateName();
 				RichDisp.SetBackColor(sel.Line, default);
 				// Unhook the handler before resetting to the prompt item, so the reset does not

@@ -16,7 +16,7 @@ namespace Zalrovo.LibKy
         public static string FixedWidth(this string input, int fixedLength)
         {
             // Null or empty input yields fixedLength spaces. A negative fixedLength throws here.
-            if (input == null || string.IsNullOrEmpty(input))
+            if (string.IsNullOrEmpty(input))
             {
                 return new string(' ', fixedLength);
             }

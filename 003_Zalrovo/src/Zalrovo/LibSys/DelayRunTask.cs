@@ -1,11 +1,7 @@
 using System;
 using System.Windows.Forms;
-using System.Windows.Forms.VisualStyles;
 using Zalrovo.Workdata;
-using Zalrovo.LibSys;
 using LibZalrovo;
-using System.Net.Mime;
-using System.Runtime;
 
 namespace Zalrovo.LibSys;
 

@@ -54,8 +54,8 @@ namespace Zalrovo.LibZalrovo
         }
 
 
-        static readonly KyUsb_HID oSp = new KyUsb_HID();
-        static HidDevice lowHidDevice = new HidDevice();
+        static readonly KyUsb_HID usbHid = new KyUsb_HID();
+        static HidDevice targetDevice = new HidDevice();
         static System.Timers.Timer uTimer = new System.Timers.Timer();
 
         // 断开时的返回事件
@@ -63,8 +63,8 @@ namespace Zalrovo.LibZalrovo
 
         static Kyu()
         {
-            oSp.DataReceived += HidDataReceived;
-            oSp.DeviceRemoved += HidDeviceRemoved;
+            usbHid.DataReceived += HidDataReceived;
+            usbHid.DeviceRemoved += HidDeviceRemoved;
         }
         #endregion
 
@@ -246,10 +246,10 @@ namespace Zalrovo.LibZalrovo
             bool connected;
             lock (_connectionLock) { connected = isConnected; }
 
-            if (byData == null || !connected || oSp == null) return false;
+            if (byData == null || !connected || usbHid == null) return false;
             // Report id 0 is passed with the raw bytes; any write error is treated as a lost
             // connection.
-            if (oSp.Write(new Report(0, byData)) != ResUsbError.None)
+            if (usbHid.Write(new Report(0, byData)) != ResUsbError.None)
             {
                 // 发送失败，标记为断开
                 RaiseEventConnectedState(false);
@@ -274,9 +274,9 @@ namespace Zalrovo.LibZalrovo
         #region 公开方法
         public static void Init(ushort VID, ushort PID, ushort usagePage, ushort usage)
         {
-            lowHidDevice.vID = VID;
-            lowHidDevice.pID = PID;
-            oSp.SetTargetInterface(usagePage, usage);
+            targetDevice.vID = VID;
+            targetDevice.pID = PID;
+            usbHid.SetTargetInterface(usagePage, usage);
             AutoConnect();
         }
 
@@ -303,11 +303,11 @@ namespace Zalrovo.LibZalrovo
             GetInterfaceParams(interfaceNum, out ushort usagePage, out ushort usage);
             Init(VID, PID, usagePage, usage);
         }
-        public static void Init(SynchronizationContext contex, UsbInterface face)
+        public static void Init(SynchronizationContext context, UsbInterface face)
         {
             // Must be set before any traffic, otherwise receive and state callbacks run on the USB
             // or timer threads.
-            _syncContext = contex; // 捕获主线程同步上下文
+            _syncContext = context; // 捕获主线程同步上下文
             Init((ushort)Ks.VID, (ushort)Ks.PID, face);
         }
         public static void HidDataReceived(byte[] e)
@@ -331,16 +331,16 @@ namespace Zalrovo.LibZalrovo
         private static void HidDeviceRemoved(object sender, EventArgs e)
         {
             RaiseEventConnectedState(false);
-            oSp?.CloseDevice();
+            usbHid?.CloseDevice();
         }
 
         /// <summary> 开始连接usb hid设备 </summary>
         public static bool Connect(HidDevice hidDevice)
         {
-            if (oSp == null) return false;
+            if (usbHid == null) return false;
 
             string serialnum = (hidDevice.serial ?? "");
-            if (oSp.OpenDevice(hidDevice.vID, hidDevice.pID, serialnum) == ResUsbError.None)
+            if (usbHid.OpenDevice(hidDevice.vID, hidDevice.pID, serialnum) == ResUsbError.None)
             {
                 RaiseEventConnectedState(true);
                 return true;
@@ -356,7 +356,7 @@ namespace Zalrovo.LibZalrovo
         public static void AutoConnect()
         {
             // An empty serial is passed to OpenDevice on every attempt.
-            lowHidDevice.serial = "";
+            targetDevice.serial = "";
 
             // Stopping first ensures only one connection loop runs at a time.
             StopAutoConnect();
@@ -401,7 +401,7 @@ namespace Zalrovo.LibZalrovo
             }
             // Gives the connection loop time to pass its check before the device is closed.
             Thread.Sleep(200); // 确保循环退出
-            oSp?.CloseDevice();
+            usbHid?.CloseDevice();
         }
 
         public static void Cleanup()
@@ -410,11 +410,11 @@ namespace Zalrovo.LibZalrovo
             {
                 StopAutoConnect();
                 DisConnect();
-                if (oSp != null)
+                if (usbHid != null)
                 {
-                    oSp.DataReceived -= HidDataReceived;
-                    oSp.DeviceRemoved -= HidDeviceRemoved;
-                    oSp.Dispose();
+                    usbHid.DataReceived -= HidDataReceived;
+                    usbHid.DeviceRemoved -= HidDeviceRemoved;
+                    usbHid.Dispose();
                 }
                 uTimer?.Dispose();
             }
@@ -438,7 +438,7 @@ namespace Zalrovo.LibZalrovo
 
                     if (needConnect)
                     {
-                        Connect(lowHidDevice);
+                        Connect(targetDevice);
                     }
 
                     // 可中断的等待
@@ -458,7 +458,7 @@ namespace Zalrovo.LibZalrovo
             bool connected;
             lock (_connectionLock) { connected = isConnected; }
 
-            if (!connected || oSp == null) return false;
+            if (!connected || usbHid == null) return false;
 
             // 大数据在此提前分包，Kyu.SendDirect 每次只发无需分包数据
             if (byData.Length > MaxPacketSize)
@@ -493,7 +493,7 @@ namespace Zalrovo.LibZalrovo
 
             bool connected;
             lock (_connectionLock) { connected = isConnected; }
-            if (!connected || oSp == null) return false;
+            if (!connected || usbHid == null) return false;
 
             // The reported length includes the header of KyFifo.iDataStart bytes, written here as
             // a fixed 4.
@@ -580,14 +580,14 @@ namespace Zalrovo.LibZalrovo
         #region 超时返回
         public static void UTimerInit()
         {
-            // Replaces the timer created at start-up; call once before UTimerRest, since only this
+            // Replaces the timer created at start-up; call once before UTimerReset, since only this
             // instance raises the timeout.
             uTimer = new System.Timers.Timer();
             uTimer.Elapsed += new System.Timers.ElapsedEventHandler(TimeReportOut);
             uTimer.Stop();
         }
 
-        public static void UTimerRest()
+        public static void UTimerReset()
         {
             if (uTimer != null)
             {
