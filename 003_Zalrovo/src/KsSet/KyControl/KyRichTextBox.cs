@@ -138,8 +138,8 @@ namespace KsSet.KyControl
         public static IntSelect GetCurrentLines(this RichTextBox richTextBox)
         {
             // If no line can be read, the default IntSelect is returned.
-            var IntInit = new IntSelect();
-            if (richTextBox == null) return IntInit;
+            var lines = new IntSelect();
+            if (richTextBox == null) return lines;
 
             // 确保 UI 线程
             if (richTextBox.InvokeRequired)
@@ -154,16 +154,16 @@ namespace KsSet.KyControl
                 // 鼠标左键选中 → 返回选中行范围
                 int selStart = richTextBox.SelectionStart;
                 int selEnd = selStart + richTextBox.SelectionLength;
-                IntInit.Start = richTextBox.GetLineFromCharIndex(selStart);
+                lines.Start = richTextBox.GetLineFromCharIndex(selStart);
                 // selEnd is one past the last selected character, so it may fall on the next line.
                 // The check below handles that case.
-                IntInit.Stop = richTextBox.GetLineFromCharIndex(selEnd);
+                lines.Stop = richTextBox.GetLineFromCharIndex(selEnd);
 
                 // 如果末尾字符是换行符，则 End 行不算进去
                 if (selEnd > 0 && richTextBox.Text[selEnd - 1] == '\n')
-                    IntInit.Stop -= 1;
+                    lines.Stop -= 1;
 
-                return IntInit;
+                return lines;
             }
             else
             {
@@ -171,8 +171,8 @@ namespace KsSet.KyControl
                 int idx = richTextBox.GetFirstCharIndexOfCurrentLine();
                 int line = richTextBox.GetLineFromCharIndex(idx);
                 // With no selection, the range is the single line holding the caret.
-                IntInit.Start = IntInit.Stop = line;
-                return IntInit;
+                lines.Start = lines.Stop = line;
+                return lines;
             }
         }
 
